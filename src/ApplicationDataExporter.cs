@@ -10,7 +10,6 @@ using torneTec.Common.Configuration;
 using torneTec.Common.Foundation.FundamentalTypes;
 using torneTec.HostCoreServer;
 using torneTec.HostCoreServer.ApplicationFrame;
-using torneTec.HostCoreServer.ModelSupport.CoreModelTopology;
 using torneTec.HostCoreServer.SystemConfiguration;
 using ICSharpCode.SharpZipLib.Zip;
 

@@ -5,14 +5,6 @@ using torneTec.HostCoreServer.ModelSupport;
 using torneTec.HostCoreServer.SystemConfiguration;
 using TorneTec.Hbc.Data;
 using torneTec.Hcs.ApplicationId;
-using torneTec.ConfigurationDesk.ApplicationDataExporter.Text;
-using torneTec.Hcs.DeviceTopology;
-using torneTec.Hcs.DataModel.Export;
-using torneTec.Hcs.ModelSupport.CoreModelTopology;
-using torneTec.HostCoreServer.IOFcnLib;
-using Array = torneTec.HostCoreServer.DataModel.Array;
-using Dimension = torneTec.HostCoreServer.DataModel.Dimension;
-using Range = torneTec.HostCoreServer.DataModel.Range;
 
 
 namespace torneTec.ConfigurationDesk.ApplicationDataExporter {

@@ -241,6 +241,11 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             this.Writer.WriteEndElement();
         }
 
+        public void WriteProperty(string name, object value)
+        {
+            this.WriteProperty(name, value, false);
+        }
+
         /// <summary>
         /// Passes a null string type, so the string overload is chosen over the bool one.
         /// </summary>

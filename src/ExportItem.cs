@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using torneTec.Common.Foundation.FundamentalTypes;
-using torneTec.Hcs.DataModel.Export;
 
 namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using torneTec.HostCoreServer.Device;
 using torneTec.HostCoreServer.DeviceTopology;
 using torneTec.HostCoreServer.IOFunctionLibrary;
 using torneTec.HostCoreServer.SystemConfiguration;
@@ -156,7 +155,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 case BlockType.Device:
                     DeviceExport.IdentifyPort(port, exportData);
                     break;
-                case BlockType.FunctionLib:
+                case BlockType.FunctionLibrary:
                     FunctionLibraryExport.IdentifyPort(port, exportData);
                     break;
                 case BlockType.Model:

@@ -5,9 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 
 using torneTec.HostCoreServer.IOFunctionLibrary;
-using torneTec.HostCoreServer.IOFunctionLibrary.UserFunctions;
 using torneTec.HostCoreServer.PluginIOFunctionLibrary;
-using torneTec.HostCoreServer.IOFunctionLibrary.Ecus.FlexRay;
 using torneTec.HostCoreServer.ModelSupport;
 using torneTec.HostCoreServer.SystemConfiguration;
 using torneTec.HostCoreServer;

@@ -7,7 +7,6 @@ using torneTec.HostCoreServer.ModelSupport;
 using System.Collections.Generic;
 using torneTec.Hcs.DataModel;
 using torneTec.HostCoreServer;
-using torneTec.Hcs.DataModel.Export;
 using System.Text.RegularExpressions;
 
 namespace torneTec.ConfigurationDesk.ApplicationDataExporter
