@@ -80,7 +80,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 {
                     hideWindow = toggleState;
                 }
-                else if (argument.Equals("--" + Properties.Resources.ParameterMigrateObsoleteLong) || argument.Equals("-" + Properties.Resources.ParameterHideWindowShort))
+                else if (argument.Equals("--" + Properties.Resources.ParameterMigrateObsoleteLong) || argument.Equals("-" + Properties.Resources.ParameterMigrateObsoleteShort))
                 {
                     migrateObsolete = toggleState;
                 }
@@ -166,7 +166,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 var applicationNode = document.SelectSingleNode(@"/Root/application");
                 if (applicationNode == null)
                 {
-                    Console.Error.WriteLine(string.Format(Properties.Resources.FileContentError, fileName));
+                    Console.Error.WriteLine(string.Format(Properties.Resources.FileContentError, fileName, "neither an application nor a project list"));
                     Environment.Exit(-1);
                 }
 

@@ -73,7 +73,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
       if( nodes.Count == 0 )
         {
-        Console.Error.WriteLine( String.Format( Resources.ItemNotFoundMappingRule, xPath ) );
+        Console.Error.WriteLine( String.Format( Resources.ItemNotFoundMappingRule, xPath, null, null, null ) );
         // A missing rule ends the whole process with exit code -1 rather than exporting incomplete
         // data.
         System.Environment.Exit( -1 );
@@ -396,11 +396,11 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             Regex regex = new Regex( pattern );
             currentValue = regex.Replace( currentValue, replace );
             }
-          catch( Exception )
+          catch( Exception exception )
             {
             // A bad pattern is reported and skipped, and the value stays as it was before that
             // step.
-            Console.Error.WriteLine( String.Format( Resources.RegularExpressionError, pattern ) );
+            Console.Error.WriteLine( String.Format( Resources.RegularExpressionError, pattern, exception.Message ) );
             }
           }
 
