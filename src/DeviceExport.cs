@@ -80,6 +80,13 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 					// The port map has to be complete before AddDeviceBlock runs. Referenced ports
 					// are resolved through devicePortMap, and a missing entry throws.
 					MapDeviceBlock(deviceBlock.InnerPorts, deviceBlock.SubBlocks);
+				}
+			}
+
+			foreach (ITreeItem treeRoot in component.TreeRoots)
+			{
+				foreach (IBlock deviceBlock in treeRoot.ExistingBlocks)
+				{
 					AddDeviceBlock(deviceBlock);
 				}
 			}

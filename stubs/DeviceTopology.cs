@@ -60,7 +60,6 @@ namespace torneTec.HostCoreServer.DeviceTopology.DataLayer
 
     public class DeviceGroupData
     {
-        public string Name { get; set; }
     }
 
     public class PinAddress
