@@ -15,7 +15,7 @@ namespace torneTec.HostCoreServer.ApplicationFrame
     /// or fields (public or not), a child element named like a member fills that member (a list
     /// gets one object per element inside it, a consistent node gets the tree of named values).
     /// An attribute key="k" registers an object, and "#k" as a value or &lt;Ref to="k"/&gt; in a
-    /// list refers to it, across all item files of the application. A loaded object's Parent
+    /// list refers to it, across all item files of the application that were loaded. A loaded object's Parent
     /// member is set to the object that holds it.
     /// </summary>
     internal class ItemFileLoader
@@ -48,13 +48,14 @@ namespace torneTec.HostCoreServer.ApplicationFrame
             references.Clear();
         }
 
+        /// <summary>
+        /// The object of a key; null for a key that no loaded item file holds, as when the item
+        /// file that holds it is missing, so the reference is left out.
+        /// </summary>
         private object Lookup(string key)
         {
             object result;
-            if (!keys.TryGetValue(key.TrimStart('#'), out result))
-            {
-                throw new XmlException("Unknown key: " + key);
-            }
+            keys.TryGetValue(key.TrimStart('#'), out result);
             return result;
         }
 
@@ -160,7 +161,14 @@ namespace torneTec.HostCoreServer.ApplicationFrame
             if (element.Name == "Ref")
             {
                 var key = element.GetAttribute("to");
-                references.Add(() => Add(collection, Lookup(key)));
+                references.Add(() =>
+                {
+                    var referenced = Lookup(key);
+                    if (referenced != null)
+                    {
+                        Add(collection, referenced);
+                    }
+                });
                 return;
             }
             if (typeof(IConsistentElement).IsAssignableFrom(itemType))
