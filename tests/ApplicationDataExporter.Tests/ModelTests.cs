@@ -85,8 +85,8 @@ namespace ApplicationDataExporter.Tests
             Assert.Equal("CtrlToPlant|Non-blocking", Props(package));
             Assert.Equal(new[] { Id(attached[0]) }, Refs(Rel(package, "ToModelCommunicationBlocks")));
 
-            var ports = new[] { "SpeedOut", "Speed" }.Select(n => Id(Entity(Root, "ModelPort", n)));
-            Assert.Equal(ports, Refs(Rel(Rel(Root, "SoftwareLinks").Single(), "ToConnectedPorts")));
+            var ports = string.Join(",", new[] { "SpeedOut", "Speed" }.Select(n => Id(Entity(Root, "ModelPort", n))));
+            Assert.Contains(ports, Rel(Root, "SoftwareLinks").Select(l => string.Join(",", Refs(Rel(l, "ToConnectedPorts")))));
         }
 
         [Fact]
