@@ -521,10 +521,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                                     if (values != null)
                                     {
                                         this.ExportData.WriteProperty("NumberOfValues", values.Length, false);
-                                        // Only the length of the last wavetable with data is kept,
-                                        // so the block-level NumberOfValues written below reflects
-                                        // that last wavetable and not the maximum.
-                                        maximum_size = (uint)values.Length;
+                                        // The block-level NumberOfValues written below is the
+                                        // length of the longest wavetable.
+                                        maximum_size = Math.Max(maximum_size, (uint)values.Length);
                                         this.ExportData.WriteProperty("Values", values, false);
                                     }
 
@@ -845,10 +844,10 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                             object value;
                             if (NavigateConsistentNodes.TryGetConsistentValue(port.ConfigurationParameters, out value, "LoadConfiguration/LoadIsInternal"))
                             {
-                                // The value of "LoadIsInternal" is used directly as the
-                                // external-load flag. The loop stops at the first port where it is
-                                // true, so any one such port decides the result.
-                                externalLoad = Convert.ToBoolean(value);
+                                // A port whose load is not internal makes the load external.
+                                // The loop stops at the first such port, so any one of them
+                                // decides the result.
+                                externalLoad = !Convert.ToBoolean(value);
                             }
 
                             if (externalLoad)

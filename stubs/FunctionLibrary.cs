@@ -201,18 +201,39 @@ namespace torneTec.HostCoreServer.IOFunctionLibrary
     }
 
     /// <summary>
-    /// A function block: its type, configuration data (ConfigParameters below ConfigData),
-    /// signal ports and functions.
+    /// A function block: its type (Parent), configuration data (ConfigParameters below
+    /// ConfigData), signal ports and functions. A top block, so it has no parent block.
     /// </summary>
-    public class FunctionBlock : Block, IPluginFunctionBlock
+    public class FunctionBlock : IPluginFunctionBlock
     {
-        public FunctionBlock()
+        public string Name { get; set; }
+
+        public FunctionBlockType Parent { get; set; }
+
+        public ISubBlock ParentBlock
         {
-            BlockType = SystemConfiguration.BlockType.FunctionLibrary;
-            Component = ComponentType.FunctionBlock;
+            get { return null; }
         }
 
-        public new FunctionBlockType Parent { get; set; }
+        public IConsistentNode ConfigData { get; set; } = new ConsistentNode("ConfigData");
+
+        public IList SubBlocks { get; } = new List<object>();
+
+        public IList InnerPorts { get; } = new List<object>();
+
+        public IList OuterPorts { get; } = new List<object>();
+
+        public BlockType BlockType
+        {
+            get { return BlockType.FunctionLibrary; }
+        }
+
+        public ComponentType Component
+        {
+            get { return ComponentType.FunctionBlock; }
+        }
+
+        public BlockState BlockState { get; set; }
 
         public TypeId TypeId
         {
@@ -283,8 +304,16 @@ namespace torneTec.HostCoreServer.IOFunctionLibrary
     {
     }
 
+    /// <summary>
+    /// A port of a function: an inner port of its block.
+    /// </summary>
     public class FunctionPort : Port, IPluginBasePort
     {
+        public FunctionPort()
+        {
+            IsInnerPort = true;
+        }
+
         public IConsistentNode ConfigurationParameters { get; set; } = new ConsistentNode("ConfigurationParameters");
     }
 
@@ -293,8 +322,65 @@ namespace torneTec.HostCoreServer.IOFunctionLibrary
         public double InitialValue { get; set; }
     }
 
-    public class FunctionEvent : Port
+    public class FunctionEvent : FunctionPort
     {
+    }
+
+    /// <summary>
+    /// The extension of a crank/cam block: its wavetable data.
+    /// </summary>
+    public class CrankCamExtension
+    {
+        public List<WavetableData> WavetableDatas { get; } = new List<WavetableData>();
+    }
+
+    public class WavetableData
+    {
+        public string wavetableContent;
+
+        public string WavetableFilename;
+    }
+
+    /// <summary>
+    /// The extension of a wavetable output block: its wavetables.
+    /// </summary>
+    public class WavetableExtension
+    {
+        public List<object> wavetables = new List<object>();
+    }
+
+    public class DigitalWavetable
+    {
+        public uint[] data;
+
+        public string fileName;
+    }
+
+    /// <summary>
+    /// The extension of an input block: its digital filters.
+    /// </summary>
+    public class DigitalFilterExtension
+    {
+        public List<DigitalFilter> digitalFilter = new List<DigitalFilter>();
+    }
+
+    public class DigitalFilter
+    {
+        public FilterCharacteristics characteristics;
+
+        public string fileName;
+
+        public double[] data;
+    }
+
+    public class FilterCharacteristics
+    {
+        public FilterCharacteristic name, type, order, sampleRate, passbandFrequency, passbandAttenuation, stopbandFrequency, stopbandAttenuation;
+    }
+
+    public class FilterCharacteristic
+    {
+        public string value;
     }
 }
 
