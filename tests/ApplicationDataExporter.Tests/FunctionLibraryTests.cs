@@ -54,6 +54,11 @@ namespace ApplicationDataExporter.Tests
         public static string[] Ports(XElement e) => Names(e.Descendants("Entity").Where(x => (string)x.Attribute("type") == "SignalPort"));
 
         public static string Type(XElement e) => P(In(e, "ToTypes").Single(), "Name");
+
+        public static string Id(XElement e) => (string)e.Attribute("id");
+
+        /// <summary>The id that the first entity reference in a relation of e refers to.</summary>
+        public static string RefId(XElement e, string relation) => (string)Rel(e, relation)?.Element("EntityRef")?.Attribute("refId");
     }
 
     public class FunctionLibraryTests : IClassFixture<FunctionLibrarySample>
@@ -80,6 +85,8 @@ namespace ApplicationDataExporter.Tests
             var bits = In(In(blocks[1]).First());
             Assert.Equal(new[] { "Bit 1", "Bit 2", "Signal", "Load Reference" }, Names(bits).Concat(Ports(bits[1])));
             Assert.Equal(new[] { "Lambda Component", "Lambda Pump", "Lambda Nernst", "Lambda Resistor" }, Names(In(blocks[3]).Take(4)));
+            Assert.Equal(Id(Named(sample.Root, "VoltageIn1", "IOChannel").Parent.Parent), RefId(voltage, "ToAssignedResourceProvider"));
+            Assert.Equal(new[] { false, true, false, false, true, false }, In(blocks[3]).Take(4).Concat(In(blocks[8]).Take(2)).Select(c => RefId(c, "ToAssignedResourceProvider") != null));
             var request = In(blocks[5], "ToMasterApuRequests").Single();
             Assert.Equal((string)In(blocks[4], "ToMasterApuProvider").Single().Attribute("id"), (string)Rel(request, "ToAssignedMasterApuProvider").Element("EntityRef").Attribute("refId"));
             Assert.DoesNotContain("Timer 1", Names(sample.Root.Descendants("Entity")));
@@ -89,7 +96,11 @@ namespace ApplicationDataExporter.Tests
         public void FunctionBlocksAreExportedInConfiguration()
         {
             var configuration = Rel(sample.Root, "ConfigurationElements");
-            Assert.Contains((string)Block("Engine").Attribute("id"), configuration.Elements("EntityRef").Select(r => (string)r.Attribute("refId")));
+            Assert.Contains(Id(Block("CAN 1")), configuration.Elements("EntityRef").Select(r => (string)r.Attribute("refId")));
+            var request = In(In(In(Named(configuration, "VoltageIn 1")).First()).Single()).Single(e => (string)e.Attribute("type") == "IOChannelRequest");
+            Assert.Equal(new[] { "Voltage input", Id(Named(sample.Root, "VoltageIn1", "IOChannel")) }, new[] { P(request, "Name"), RefId(request, "ToAssignedIOChannels") });
+            Func<XElement, string> requests = c => string.Join("|", In(c).Select(l => string.Join(",", Names(In(l).Where(e => (string)e.Attribute("type") == "IOChannelRequest")))));
+            Assert.Equal(new[] { "", "Pump", "", "", "CTR1 channel A|CTR1 channel B", "" }, In(Named(configuration, "Lambda 1")).Take(4).Concat(In(Named(configuration, "FlexRay 1")).Take(2)).Select(requests));
             Assert.Equal("Angular Clock Setup", Type(Named(configuration, "Angular Clock Setup of Engine")));
             var crankCam = Named(configuration, "CrankCam Out");
             Assert.Equal((string)Block("CrankCam Out").Attribute("id"), (string)crankCam.Attribute("id"));
@@ -176,6 +187,7 @@ namespace ApplicationDataExporter.Tests
 
         [Theory]
         [InlineData("value=\"Butterworth\"", "value=\"Chebyshev\"", "Unsupported/unknown digital filter type!")]
+        [InlineData("Name=\"Nernst\"", "Name=\"Nernst\" MappedChannel=\"#hwChSpareIn1\"", "No hardware channelset was found that could be referenced!")]
         [InlineData("<ExistingBlocks>", "<ExistingBlocks><FunctionBlock Name=\"Stray\" Parent=\"#flTypePwmOut\"/>", "FunctionBlock is not part of the configuration")]
         public void FunctionLibraryFaultsEndTheExport(string text, string replacement, string message)
         {
