@@ -28,10 +28,7 @@ namespace ApplicationDataExporter.Tests
         {
             var block = new FunctionBlock { Parent = new FunctionBlockType() };
             block.Parent.Id.typeName = type;
-            var parameters = new ConsistentNode("ConfigParameters");
-            var plugin = new ConsistentNode("PluginSection") { new ConsistentValue("DigitalOutputMode", mode) };
-            parameters.Add(plugin);
-            ((ConsistentNode)block.ConfigData).Add(parameters);
+            ((ConsistentNode)block.ConfigData).Add(new ConsistentNode("ConfigParameters") { new ConsistentNode("PluginSection") { new ConsistentValue("DigitalOutputMode", mode) } });
             var port = new SignalPort { Name = name, PortType = portType, DisplayName = "Display", Parent = block };
             typeof(SignalPort).GetProperty("TranslatedName", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(port, translated);
             return port;
@@ -46,6 +43,7 @@ namespace ApplicationDataExporter.Tests
         [InlineData("TypeA_LambdaDCR", "HSDAC_Ref", "Lambda DCR Current Source")]
         [InlineData("TypeA_LambdaNCCR", "RSIM_Sig", "Lambda Resistor")]
         [InlineData("SmartHil_VoltageIn", "VoltageIn_Sig", "SmartHil_VoltageIn")]
+        [InlineData("TypeA_FlexRay", "TXENB_CTR2", "FR CTR2 ChB")]
         [InlineData("SmartHil_DigitalWordIn", "Load", "Failed to generate logical signal name from signal port")]
         public void LogicalSignalNamesComeFromPortNames(string type, string port, string expected)
         {
@@ -63,16 +61,10 @@ namespace ApplicationDataExporter.Tests
         [InlineData("SmartHil_CurrentIn", "Gnd", SignalPortType.Reference, null, "Reference")]
         [InlineData("SmartHil_PowerSwitch", "Switch Reference", SignalPortType.Reference, null, "Switch Reference")]
         [InlineData("SmartHil_PulseIn", "Ground", SignalPortType.Reference, null, "Reference")]
+        [InlineData("TypeA_FlexRay", "FR CTR2 Channel B", SignalPortType.Signal, null, "Channel B")]
         public void PortNamesComeFromTranslatedNames(string type, string translated, SignalPortType portType, string mode, string expected)
         {
             Assert.Equal(expected, Call("CreatePortNameFromPort", Port(type, "Port", translated, portType, mode)));
-        }
-
-        [Fact]
-        public void FlexRayPortsAreNamedByControllerAndChannel()
-        {
-            Assert.Equal("FR CTR2 ChB", Call("CreateLogicalSignalNameFromPort", Port("TypeA_FlexRay", "TXENB_CTR2", null)));
-            Assert.Equal("Channel B", Call("CreatePortNameFromPort", Port("TypeA_FlexRay", "TXENB_CTR2", "FR CTR2 Channel B")));
         }
 
         [Theory]

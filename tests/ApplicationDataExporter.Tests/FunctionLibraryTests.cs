@@ -76,7 +76,7 @@ namespace ApplicationDataExporter.Tests
         public void FunctionBlocksAreExportedInTopology()
         {
             var blocks = sample.Topology.Elements("Entity").ToList();
-            Assert.Equal(new[] { "VoltageIn 1", "Digital Word In", "Power Switch", "Lambda 1", "Angular Clock Setup of Engine", "Engine", "Current In", "CAN 1", "FlexRay 1",
+            Assert.Equal(new[] { "VoltageIn 1", "Digital Word In", "Power Switch", "Lambda 1", "Angular Clock Setup of Engine", "Engine", "Current In", "Power Supply", "CAN 1", "FlexRay 1",
                 "PWM Out Switch", "PWM Out LowSide", "PWM Out HighSide", "PWM Out PushPull", "CrankCam Out", "Wavetable Out", "Gigalink 1", "Custom 1" }, Names(blocks));
             Assert.Equal(new[] { "SmartHil_VoltageIn", "10 V", "Angular Clock Setup", "Engine Simulation Setup" }, new[] { Type(blocks[0]), P(blocks[0], "VoltageRange"), Type(blocks[4]), Type(blocks[5]) });
             var voltage = In(blocks[0]).First();
@@ -86,9 +86,10 @@ namespace ApplicationDataExporter.Tests
             Assert.Equal(new[] { "Bit 1", "Bit 2", "Signal", "Load Reference" }, Names(bits).Concat(Ports(bits[1])));
             Assert.Equal(new[] { "Lambda Component", "Lambda Pump", "Lambda Nernst", "Lambda Resistor" }, Names(In(blocks[3]).Take(4)));
             Assert.Equal(Id(Named(sample.Root, "VoltageIn1", "IOChannel").Parent.Parent), RefId(voltage, "ToAssignedResourceProvider"));
-            Assert.Equal(new[] { false, true, false, false, true, false }, In(blocks[3]).Take(4).Concat(In(blocks[8]).Take(2)).Select(c => RefId(c, "ToAssignedResourceProvider") != null));
+            Assert.Equal(new[] { false, true, false, false, true, false }, In(blocks[3]).Take(4).Concat(In(blocks[9]).Take(2)).Select(c => RefId(c, "ToAssignedResourceProvider") != null));
             var request = In(blocks[5], "ToMasterApuRequests").Single();
             Assert.Equal((string)In(blocks[4], "ToMasterApuProvider").Single().Attribute("id"), (string)Rel(request, "ToAssignedMasterApuProvider").Element("EntityRef").Attribute("refId"));
+            Assert.Equal(new[] { "Power Supply Control", "Power Supply Control" }, new[] { Type(blocks[7]), P(In(blocks[7]).Single(), "Name") });
             Assert.DoesNotContain("Timer 1", Names(sample.Root.Descendants("Entity")));
         }
 
