@@ -109,7 +109,7 @@ namespace torneTec.HostCoreServer.ApplicationFrame
 
         /// <summary>
         /// Reads every item file that was named into the system configuration, then joins each
-        /// link to its two ports.
+        /// link to its two ports; a link with a port in a missing item file is left out.
         /// </summary>
         public void Load()
         {
@@ -128,7 +128,7 @@ namespace torneTec.HostCoreServer.ApplicationFrame
                 itemFiles.Add((ItemFile)loader.Load(Path.Combine(GetApplicationAbsDirPath(file.Type), file.Name)));
             }
             loader.ResolveReferences();
-            foreach (var link in itemFiles.SelectMany(f => f.Links))
+            foreach (var link in itemFiles.SelectMany(f => f.Links).Where(l => l.InnerPort != null && l.OuterPort != null))
             {
                 link.InnerPort.Links.Add(link);
                 link.OuterPort.Links.Add(link);
