@@ -1,9 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
+using static ApplicationDataExporter.Tests.ModelSample;
 
 namespace ApplicationDataExporter.Tests
 {
@@ -45,10 +45,6 @@ namespace ApplicationDataExporter.Tests
             this.sample = sample;
         }
 
-        private static IEnumerable<XElement> Rel(XElement e, string name) => e.Elements("Relation").Where(r => (string)r.Attribute("name") == name).Elements();
-
-        private static string Name(XElement e) => (string)e.Elements("Property").FirstOrDefault(p => (string)p.Attribute("name") == "Name");
-
         /// <summary>
         /// Type and name of an entity or of the entity a reference refers to, followed by what
         /// encompasses it; an entity without id (an identifying chain) with all names in it.
@@ -64,7 +60,7 @@ namespace ApplicationDataExporter.Tests
             {
                 return type + string.Join("/", e.Descendants("Property").Where(p => (string)p.Attribute("name") == "Name").Select(p => p.Value));
             }
-            return type + Name(e) + string.Concat(Rel(e, "ToEncompassingPort").Select(p => "<" + Describe(root, p)));
+            return type + Prop(e, "Name") + string.Concat(Rel(e, "ToEncompassingPort").Select(p => "<" + Describe(root, p)));
         }
 
         private static string Links(XElement root, string relation) =>
