@@ -119,17 +119,13 @@ namespace TorneTec.Hbc.Data
 
     public class TransactionAspect
     {
-        private int openTransactions;
-
         public IAccessTransaction StartReadTransaction()
         {
-            openTransactions++;
             return new ReadTransaction();
         }
 
         public void EndReadTransaction(IAccessTransaction transaction)
         {
-            openTransactions--;
         }
 
         private class ReadTransaction : IAccessTransaction
