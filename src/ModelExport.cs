@@ -174,11 +174,13 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             }
 
             // The numbering of events, timers, functions and tasks restarts for each model, so the
-            // numbers are unique only within one implementation package.
+            // numbers are unique only within one implementation package. The trigger event ports
+            // are collected anew for each model.
             SoftwareEventDef.ResetNumber();
             SystemTimerEventDef.ResetNumber();
             ComponentFunctionDef.ResetNumber();
             TaskDef.ResetNumber();
+            this.eventPorts.Clear();
 
             // Registering the model returns a key into AnalizedConfigurations. The implementation
             // package is read from the analysed entry, not from the tree item.
@@ -230,8 +232,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 this.ExportData.EndRelation();
 
                 // Runs after the ports are written, so the event ports collected by the analysis
-                // above are complete for this model. The list is never cleared, so ports from
-                // earlier models in the same export stay in it.
+                // above are complete for this model. The list holds this model's ports only.
                 TaskConfigurationExport.Export(this.ExportData, eventPorts, taskConfigAnalizer, implementationPackage.Id);
             }
             this.ExportData.EndEntity(implementationPackage);

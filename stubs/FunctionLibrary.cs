@@ -356,6 +356,13 @@ namespace torneTec.HostCoreServer.IOFunctionLibrary
         public string fileName;
     }
 
+    public class AnalogWavetable
+    {
+        public double[] data;
+
+        public string fileName;
+    }
+
     /// <summary>
     /// The extension of an input block: its digital filters.
     /// </summary>

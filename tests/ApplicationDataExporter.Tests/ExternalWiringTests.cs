@@ -36,9 +36,9 @@ namespace ApplicationDataExporter.Tests
                 Assert.All(links, l => Assert.Equal("PhysicalElectricalLink", (string)l.Attribute("type")));
                 Assert.Equal(new[]
                 {
-                    "DevicePin:Sensor1\\1 | ConnectorPin:IoUnit1\\X1\\A1",
-                    "DevicePin:Ecu1\\X1\\2 | ConnectorPin:IoUnit1\\X1\\B1",
-                    "DevicePin:Ecu1\\GND DevicePin:Ecu1\\X9\\7 | ConnectorPin:IoUnit1\\X1\\A2 ConnectorPin:IoUnit1\\X2\\A3"
+                    "DevicePin:Sensor1\\1 | ConnectorPin:Rack1\\IoUnit1\\X1\\A1",
+                    "DevicePin:Ecu1\\X1\\2 | ConnectorPin:Rack1\\IoUnit1\\X1\\B1",
+                    "DevicePin:Ecu1\\GND DevicePin:Ecu1\\X9\\7 | ConnectorPin:Rack1\\IoUnit1\\X1\\A2 ConnectorPin:Rack1\\IoUnit1\\X2\\A3"
                 }, links.Select(l => string.Join(" | ", l.Element("Relation").Elements("Entity").Select(g =>
                 {
                     Assert.Equal("PinGroup", (string)g.Attribute("type"));

@@ -77,7 +77,7 @@ namespace ApplicationDataExporter.Tests
         {
             var blocks = sample.Topology.Elements("Entity").ToList();
             Assert.Equal(new[] { "VoltageIn 1", "Digital Word In", "Power Switch", "Lambda 1", "Angular Clock Setup of Engine", "Engine", "Current In", "Power Supply", "CAN 1", "FlexRay 1",
-                "PWM Out Switch", "PWM Out LowSide", "PWM Out HighSide", "PWM Out PushPull", "CrankCam Out", "Wavetable Out", "Gigalink 1", "Custom 1" }, Names(blocks));
+                "PWM Out Switch", "PWM Out LowSide", "PWM Out HighSide", "PWM Out PushPull", "CrankCam Out", "Wavetable Out", "Voltage Wavetable Out", "Gigalink 1", "Custom 1" }, Names(blocks));
             Assert.Equal(new[] { "SmartHil_VoltageIn", "10 V", "Angular Clock Setup", "Engine Simulation Setup" }, new[] { Type(blocks[0]), P(blocks[0], "VoltageRange"), Type(blocks[4]), Type(blocks[5]) });
             var voltage = In(blocks[0]).First();
             Assert.Equal(new[] { "VoltIn", "SmartHil_VoltageIn" }, new[] { P(voltage, "ChannelType"), P(In(voltage).Single(), "SignalName") });
@@ -151,6 +151,9 @@ namespace ApplicationDataExporter.Tests
                 Names(tables).Concat(new[] { P(tables[1], "NumberOfValues"), P(tables[1], "Url") }).Concat(Items(tables[1], "Values")));
             var wavetableOut = Block("Wavetable Out");
             Assert.Equal(new[] { "5", "3", "5" }, In(wavetableOut, "ToWavetables").Concat(new[] { wavetableOut }).Select(t => P(t, "NumberOfValues")));
+            var voltageTables = In(Block("Voltage Wavetable Out"), "ToWavetables");
+            Assert.Equal(new[] { "4", "2", "4", "ramp.wtd", "0.5", "1.25" }, voltageTables.Concat(new[] { Block("Voltage Wavetable Out") }).Select(t => P(t, "NumberOfValues"))
+                .Concat(new[] { P(voltageTables[1], "Url") }).Concat(Items(voltageTables[1], "Values")));
 
             var gigalink = In(Block("Gigalink 1")).Single();
             Assert.Equal(new[] { "2", "5", "Enabled" }, new[] { P(gigalink, "GigalinkNumber"), P(gigalink, "ChannelNumber"), P(In(Block("Power Switch")).First(), "IsCurrentMeasurementRequired") });

@@ -35,22 +35,24 @@ namespace ApplicationDataExporter.Tests
                 run.Run(run.CopySample(), "-HideWindow", "Yes");
                 Assert.Equal(0, run.ExitCode);
                 var systems = Systems(run);
-                Assert.Equal(new[] { "Rtpc", "IOUnit_DS2702" }, systems.Elements("Entity").Select(e => (string)e.Attribute("type")));
+                Assert.Equal(new[] { "Rtpc", "Rack" }, systems.Elements("Entity").Select(e => (string)e.Attribute("type")));
 
                 var rtpc = Named(systems.Parent, "Rtpc", "ProcessorUnit");
                 Assert.Equal("Quad core 2.4 GHz", Property(rtpc, "ProcessorType"));
                 Assert.Equal(4, Entities(Named(rtpc, "Netc", "ProcessorRouter"), "NetworkPort").Length);
 
-                var unit = Named(systems.Parent, "IOUnit_DS2702", "IoUnit1");
+                var unit = Named(Named(systems.Parent, "Rack", "Rack1"), "IOUnit_DS2702", "IoUnit1");
                 Assert.Equal("4", Property(unit, "SlotCount"));
                 Assert.Equal(2, Entities(Named(unit, "IocNetRouter", "IoRouter1"), "NetworkPort").Length);
-                Assert.Equal(new[] { "X1", "X2", "X3", "X4" }, Entities(unit, "Connector").Select(c => Property(c, "Name")));
-                Assert.DoesNotContain(unit.Descendants("EntityRef"), r => r.Parent.Parent.Attribute("type").Value == "Connector");
+                Assert.Equal(new[] { "X1", "X2", "X3", "X4", "X5" }, Entities(unit, "Connector").Select(c => Property(c, "Name")));
+                // Only X5, first named after its slot, refers to the pin its slot pin wrote.
+                Assert.Equal(new[] { "X5" }, Entities(unit, "Connector").Where(c => c.Descendants("EntityRef").Any()).Select(c => Property(c, "Name")));
                 var pins = Entities(unit, "Connector").SelectMany(c => Entities(c, "ConnectorPin").Select(p => new { Id = (string)p.Attribute("id"), Name = Property(c, "Name") + "," + Property(p, "Name") })).ToArray();
                 Assert.Equal(17, pins.Length);
                 var slotPins = Entities(Entities(unit, "Slot").Single(), "SlotPin");
                 Assert.Equal(new[] { "X4,C1", "X4,C2", "X1,A1", "X1,A2" },
-                    slotPins.Select(s => pins.Single(p => p.Id == (string)s.Descendants("EntityRef").Single().Attribute("refId")).Name));
+                    slotPins.Take(4).Select(s => pins.Single(p => p.Id == (string)s.Descendants("EntityRef").Single().Attribute("refId")).Name));
+                Assert.Equal("F1", Property(Entities(slotPins[4], "ConnectorPin").Single(), "Name"));
 
                 var board = Named(unit, "IOBoard_DS2680", "MultiIoBoard");
                 var channelSet = Entities(board, "IOChannelSet").Single();

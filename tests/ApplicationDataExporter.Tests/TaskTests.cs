@@ -60,7 +60,9 @@ namespace ApplicationDataExporter.Tests
             Assert.Equal(options.Select(Id), Refs(Rel(process, "ToAssignedApplicationProcessOptions")));
 
             Assert.Equal(new[] { Id(Entity(Root, "ImplementationPackage", "PlantModel")) }, Refs(Rel(processes[1], "ToReferencedComponents")));
-            Assert.Empty(Rel(processes[1], "ToAssignedTaskRefs"));
+            // The plant model's task has the same id as the controller's timer task and gets the timer event of its own model.
+            var plantTimer = Rel(Rel(processes[1], "ToAssignedExecutableApplicationComponents").Single(), "ToProvidedEvents").Single();
+            Assert.Equal("TimerEventPlantTimerIsr|Timer Event [PlantTimerIsr]|0.04|0.007", Props(plantTimer));
         }
 
         [Fact]
