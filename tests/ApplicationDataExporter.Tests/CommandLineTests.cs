@@ -10,6 +10,7 @@ using Exporter = torneTec.ConfigurationDesk.ApplicationDataExporter.ApplicationD
 
 namespace ApplicationDataExporter.Tests
 {
+    [Collection("MappingDocument")]
     public class CommandLineTests
     {
         private static readonly string[] Hidden = { "-HideWindow", "Yes" };

@@ -11,6 +11,7 @@ using Exporter = torneTec.ConfigurationDesk.ApplicationDataExporter.ApplicationD
 
 namespace ApplicationDataExporter.Tests
 {
+    [Collection("MappingDocument")]
     public class DeviceTests
     {
         [Fact]
