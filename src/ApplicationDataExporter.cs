@@ -299,12 +299,13 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 {
                     // Deletion is returned as a deferred action rather than run here, so no old
                     // file is removed until every application in the list has been exported. An
-                    // export failure exits the process before any scheduled deletion runs.
+                    // export failure exits the process before any scheduled deletion runs. With no
+                    // item file found, a backup from an earlier run is kept as it is.
                     result = () =>
                     {
-                        if (deleteFiles != null)
+                        if (deleteFiles != null && deleteFiles.Any())
                         {
-                            BackupOldFiles(deleteFiles, Path.Combine(outputDirectory, string.Format("{0}.migrationbackup.zip", Path.GetFileNameWithoutExtension(applicationFile))));
+                            BackupOldFiles(deleteFiles, Path.Combine(outputDirectory, string.Format("{0}.migrationbackup.zip", Path.GetFileNameWithoutExtension(applicationFile))), applicationFile);
                             CleanupOldFiles(deleteFiles);
                         }
                     };
@@ -322,20 +323,23 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             return result;
         }
 
-        private static void BackupOldFiles(IEnumerable<string> deleteFiles, string outFile)
+        private static void BackupOldFiles(IEnumerable<string> deleteFiles, string outFile, string applicationFile)
         {
+            // A backup from an earlier run is hidden, and FileMode.Create cannot open a hidden
+            // file, so it is deleted first.
+            File.Delete(outFile);
             var fileStream = new FileStream(outFile, FileMode.Create);
             var zipOut = new ZipOutputStream(fileStream);
             // The compression level ranges from 0 for none to 9 for the smallest output.
             zipOut.SetLevel(6);
 
-            var folder = Path.GetDirectoryName(outFile);
+            var folder = Path.GetDirectoryName(Path.GetFullPath(applicationFile));
             int folderLength = folder.Length + 1;
             foreach (var file in deleteFiles)
             {
-                // Entry names are made relative to the backup's folder by cutting off its path
-                // plus the separator. This assumes every listed file lies below the output
-                // directory; a shorter full path throws here.
+                // Entry names are made relative to the application's folder by cutting off its
+                // full path plus the separator. This assumes every listed file lies below that
+                // folder; a shorter full path throws here.
                 var entryName = Path.GetFullPath(file).Substring(folderLength);
                 var entry = new ZipEntry(entryName)
                 {

@@ -120,7 +120,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     string periodString = description.Substring( ind + 1 ).Trim();
                     // Parsing uses the exporter's culture, so the decimal separator must match
                     // that culture or the result is 0.
-                    if( Double.TryParse( periodString, System.Globalization.NumberStyles.Any, ApplicationDataExporter.UsedCulture, out period ) == true )
+                    if( Double.TryParse( periodString, System.Globalization.NumberStyles.Float, ApplicationDataExporter.UsedCulture, out period ) == true )
                     {
                         return period;
                     }

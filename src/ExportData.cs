@@ -155,7 +155,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 }
                 this.Writer.WriteStartElement(XmlNames.ExchangeEntity);
                 this.Writer.WriteAttributeString(XmlNames.ExchangeEntityType, type);
-                this.Writer.WriteAttributeString(XmlNames.ExchangeEntityRefId, Convert.ToString(++this.idCounter, ApplicationDataExporter.UsedCulture));
+                this.Writer.WriteAttributeString(XmlNames.ExchangeEntitityId, Convert.ToString(++this.idCounter, ApplicationDataExporter.UsedCulture));
             }
             else
             {

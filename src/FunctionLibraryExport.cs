@@ -305,7 +305,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                             // StartEntity returning true means the entity has to be written in
                             // full. Only an identifying reference to the existing provider is
                             // allowed here, so that case throws.
-                            if (this.ExportData.StartEntity(XmlNames.ExchangeRelationNameToMasterApuProvider, refLastChildRef, ExportLevel.Identifying))
+                            if (this.ExportData.StartEntity(XmlNames.ExchangeEntityTypeMasterApuProvider, refLastChildRef, ExportLevel.Identifying))
                             {
                                 throw new Exception("Error while creating reference to MasterApuProvider");
                             }
@@ -1637,9 +1637,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
                 // Relation to function
                 exportData.StartRelation(XmlNames.ExchangeRelationNameToEncompassingPort, true);
-                // The whole ReferenceParent map is passed here as the reference, not an entry from
-                // it.
-                object reference = exportData.ReferenceParent;
+                // The port's parent sub-block is the reference under which AddFunctions writes
+                // its function.
+                object reference = port.Parent;
                 if (exportData.StartEntity(XmlNames.ExchangeEntityTypeFunction, reference, ExportLevel.Identifying))
                 {
                     // Okay, obsolete function have to be available

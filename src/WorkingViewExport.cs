@@ -70,9 +70,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
         private void ReferenceElements(IArrangementGroup arrangementGroup)
         {
-            // With no ports at all the referenced-elements relation is left out, and function
-            // blocks are not written either.
-            if (!arrangementGroup.Ports.Any())
+            // With no ports and no function blocks at all the referenced-elements relation is
+            // left out.
+            if (!arrangementGroup.Ports.Any() && !arrangementGroup.Blocks.Any(b => b.Component == ComponentType.FunctionBlock))
             {
                 return;
             }

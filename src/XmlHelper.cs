@@ -10,7 +10,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         /// </summary>
         public static bool ContainsAttribute(XmlNode node, string name)
         {
-            return node != null && node.Attributes.Count > 0 && node.Attributes[name] != null;
+            return node != null && node.Attributes != null && node.Attributes.Count > 0 && node.Attributes[name] != null;
         }
 
         public static bool TryGetAttributeValue(XmlNode node, string name, out string value)

@@ -74,9 +74,10 @@ namespace ApplicationDataExporter.Tests
         }
 
         [Theory]
-        [InlineData("No")]
-        [InlineData("Yes")]
-        public void KeepOldFilesNoBacksUpAndDeletesTheItemFilesYesKeepsThem(string keep)
+        [InlineData("No", false)]
+        [InlineData("No", true)]
+        [InlineData("Yes", false)]
+        public void KeepOldFilesNoBacksUpAndDeletesTheItemFilesYesKeepsThem(string keep, bool relativeName)
         {
             using (var run = new ExporterRun())
             {
@@ -86,7 +87,8 @@ namespace ApplicationDataExporter.Tests
                 File.Delete(sample);
                 var itemFiles = Directory.GetFiles(run.InFolder("app", "items")).Select(Path.GetFileName).OrderBy(f => f).ToList();
 
-                run.Run(new[] { application, "-KeepOldFiles", keep }.Concat(Hidden).ToArray());
+                var arguments = new[] { relativeName ? Path.Combine("app", "Sample.application") : application, "-KeepOldFiles", keep }.Concat(Hidden).ToArray();
+                run.Run(arguments);
 
                 Assert.Equal(0, run.ExitCode);
                 Assert.True(File.Exists(run.InFolder("app", "Sample.xml")));
@@ -103,6 +105,13 @@ namespace ApplicationDataExporter.Tests
                 }
                 Assert.False(Directory.Exists(run.InFolder("app", "items")));
                 Assert.True(File.Exists(application));
+
+                // A second run finds no item file and keeps the backup of the first.
+                run.Run(arguments);
+                using (var zip = new ZipFile(backup))
+                {
+                    Assert.Equal(itemFiles.Count, zip.Count);
+                }
             }
         }
 

@@ -99,13 +99,16 @@ namespace ApplicationDataExporter.Tests
                     "<ItemFile><Components><HardwareTopologyComponent><TreeRoots><HwItem Name='U' TreeItemType='Unit'>" +
                     "<position><DsPosition DSNumber='4'/></position><SubTreeItems><HwItem Name='B' TreeItemType='IONode'>" +
                     "<position><DsPosition DSNumber='2211'/></position><ModulePosition><SlotPosition/></ModulePosition>" +
-                    "<SubTreeItems>" + channels + "</SubTreeItems></HwItem></SubTreeItems></HwItem></TreeRoots>" +
+                    "<SubTreeItems><HwChannel Name='NoPins'><Properties DsNumber='2211' CHANNEL_NUMBER='1'/><topologyData DsNumber='2211'/></HwChannel>" +
+                    channels + "</SubTreeItems></HwItem></SubTreeItems></HwItem></TreeRoots>" +
                     "</HardwareTopologyComponent></Components></ItemFile>");
                 run.Run(application, "-HideWindow", "Yes");
                 Assert.Equal(0, run.ExitCode);
 
                 var unit = Systems(run).Elements("Entity").Single();
                 Assert.Equal("IOUnit_DS2703", (string)unit.Attribute("type"));
+                // The channel without pins ahead of the others leaves their connector pins in place.
+                Assert.Equal(cases.Length, Entities(Entities(unit, "Connector").Single(), "ConnectorPin").Length);
                 var written = unit.Descendants("Entity").Where(e => (string)e.Attribute("type") == "IOChannel").ToDictionary(c => Property(c, "Name"));
                 foreach (var c in cases)
                 {

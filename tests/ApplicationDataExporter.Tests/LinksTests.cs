@@ -47,7 +47,7 @@ namespace ApplicationDataExporter.Tests
 
         /// <summary>
         /// Type and name of an entity or of the entity a reference refers to, followed by what
-        /// encompasses it; an entity without id (an identifying chain) with all names in it.
+        /// encompasses it; an entity without a name of its own (an identifying chain) with all names in it.
         /// </summary>
         private static string Describe(XElement root, XElement e)
         {
@@ -56,7 +56,7 @@ namespace ApplicationDataExporter.Tests
                 e = root.Descendants("Entity").First(x => (string)x.Attribute("id") == (string)e.Attribute("refId"));
             }
             var type = (string)e.Attribute("type") + " ";
-            if (e.Attribute("id") == null)
+            if (Prop(e, "Name") == null)
             {
                 return type + string.Join("/", e.Descendants("Property").Where(p => (string)p.Attribute("name") == "Name").Select(p => p.Value));
             }
@@ -86,8 +86,11 @@ namespace ApplicationDataExporter.Tests
                 "WorkingViewGroup System[WorkingView Signal Path[DevicePort Out, SignalPort Signal, FunctionPort TxData, ModelPort Valve, " +
                     "SignalConditioning Gigalink 1/Gigalink, LogicalSignal Angular Clock Setup of Engine/Angular Clock Setup, " +
                     "LogicalSignal Power Supply/Power Supply Control], WorkingViewGroup Archive[]]",
-                "WorkingView Plant[ModelPort SpeedOut]"
+                "WorkingView Plant[ModelPort SpeedOut]",
+                "WorkingView Engine[LogicalSignal Angular Clock Setup of Engine/Angular Clock Setup]"
             }, Rel(root, "WorkingViews").Select(v => View(root, v)));
+            // Every entity, an identifying chain's too, carries an id of its own.
+            Assert.All(root.Descendants("Entity"), e => Assert.NotNull(e.Attribute("id")));
         }
 
         /// <summary>

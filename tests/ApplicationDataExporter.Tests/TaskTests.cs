@@ -78,6 +78,7 @@ namespace ApplicationDataExporter.Tests
 
         [Theory]
         [InlineData("Timer: 0.001", 0.001)]
+        [InlineData("Timer: 0,001", 0.0)]
         [InlineData("Timer:", 0.0)]
         [InlineData("Event: 0.001", 0.0)]
         [InlineData("Timer: fast", 0.0)]
