@@ -174,12 +174,12 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 return;
             }
             ExportData.StartRelation(XmlNames.ExchangeRelationNameResolvedHardwareSystems);
-            var exportData = new ExportItem();
+            var rootItem = new ExportItem();
             foreach (ITreeItem sourceItem in component.TreeRoots)
             {
-                AddHardwareItem(sourceItem, exportData);
+                AddHardwareItem(sourceItem, rootItem);
             }
-            foreach (var child in exportData.Children(XmlNames.ExchangeRelationNameToProvidedElements))
+            foreach (var child in rootItem.Children(XmlNames.ExchangeRelationNameToProvidedElements))
             {
                 child.Write(ExportData);
             }
@@ -198,11 +198,11 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             var item = parent;
             var filter = string.Empty;
             Action customPropertyAction = () => { };
-            var discardItem = true;
+            var addItem = true;
             switch (nodeType)
             {
                 case HwSystem:
-                    discardItem = false;
+                    addItem = false;
                     break;
                 case HwUnit:
                     var cn = sourceItem.SubTreeItems.Cast<ITreeItem>().FirstOrDefault(treeItem => treeItem.TreeItemType == HwCn);
@@ -217,7 +217,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     }
                     break;
                 case HwCn:
-                    discardItem = false;
+                    addItem = false;
                     break;
                 case HwIocNetRouter:
                     internalWiringAction(sourceItem, parent);
@@ -265,15 +265,15 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                             case "2671":
                                 if (channelNumber == 5)
                                 {
-                                    discardItem = false;
+                                    addItem = false;
                                 }
                                 break;
                             case "2680":
-                                foreach (var digitNumber in new[] { 154, 152, 150, 145, 139, 121, 101, 71, 59, 52, 44, 29, 1 })
+                                foreach (var threshold in new[] { 154, 152, 150, 145, 139, 121, 101, 71, 59, 52, 44, 29, 1 })
                                 {
-                                    if (channelNumber >= digitNumber)
+                                    if (channelNumber >= threshold)
                                     {
-                                        channelNumber = channelNumber - (digitNumber - 1);
+                                        channelNumber = channelNumber - (threshold - 1);
                                         break;
                                     }
                                 }
@@ -287,16 +287,16 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                         {
                             customPropertyAction = () =>
                             {
-                                object p0;
-                                properties.TryGetConsistentValue(out p0, "SPEED_360/MIN");
-                                object p1;
-                                properties.TryGetConsistentValue(out p1, "SPEED_360/MAX");
-                                object p2;
-                                properties.TryGetConsistentValue(out p2, "SPEED_720/MIN");
-                                object p3;
-                                properties.TryGetConsistentValue(out p3, "SPEED_720/MAX");
-                                ExportData.WriteProperty("Speed360", string.Format("[{0}; {1}]", p0, p1), false);
-                                ExportData.WriteProperty("Speed720", string.Format("[{0}; {1}]", p2, p3), false);
+                                object speed360Min;
+                                properties.TryGetConsistentValue(out speed360Min, "SPEED_360/MIN");
+                                object speed360Max;
+                                properties.TryGetConsistentValue(out speed360Max, "SPEED_360/MAX");
+                                object speed720Min;
+                                properties.TryGetConsistentValue(out speed720Min, "SPEED_720/MIN");
+                                object speed720Max;
+                                properties.TryGetConsistentValue(out speed720Max, "SPEED_720/MAX");
+                                ExportData.WriteProperty("Speed360", string.Format("[{0}; {1}]", speed360Min, speed360Max), false);
+                                ExportData.WriteProperty("Speed720", string.Format("[{0}; {1}]", speed720Min, speed720Max), false);
                             };
                         }
                         if (!parent.Type.Equals(XmlNames.ExchangeEntityTypeIOChannelSet))
@@ -307,8 +307,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                             {
                                 var componentChannelSetReference = new object();
                                 parent = parent.AddChild(XmlNames.ExchangeRelationNameToProvidedElements, componentSetEntityType, componentChannelSetReference, true);
-                                var filterItem1 = filter;
-                                parent.PropertyAction = () => MappingRuleHelper.AddPropertiesXPath(properties, sourceItem, string.Format(XmlNames.MappingXPathHardwareTopology, HwComponent, filterItem1), ExportData);
+                                var channelSetFilter = filter;
+                                parent.PropertyAction = () => MappingRuleHelper.AddPropertiesXPath(properties, sourceItem, string.Format(XmlNames.MappingXPathHardwareTopology, HwComponent, channelSetFilter), ExportData);
                             }
                             else
                             {
@@ -323,10 +323,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     }
                     break;
             }
-            if (discardItem)
+            if (addItem)
             {
-                string entityType = XmlNames.ExchangeRelationNameToProvidedElements;
-                item = parent.AddChild(entityType, destTypeName, sourceItem, true);
+                item = parent.AddChild(XmlNames.ExchangeRelationNameToProvidedElements, destTypeName, sourceItem, true);
                 item.PropertyAction = () =>
                 {
                     customPropertyAction();
@@ -350,8 +349,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                         for (int currentNumber = 1; currentNumber < networkPorts + 1; ++currentNumber)
                         {
                             var portNumber = currentNumber;
-                            var routerConnectorItem = item.AddChild(XmlNames.ExchangeRelationNameToProvidedElements, XmlNames.ExchangeEntityTypeNetworkPort, null, true);
-                            routerConnectorItem.PropertyAction = () => ExportData.WriteProperty(XmlNames.ExchangePropertyNameNumber, portNumber, true);
+                            var networkPortItem = item.AddChild(XmlNames.ExchangeRelationNameToProvidedElements, XmlNames.ExchangeEntityTypeNetworkPort, null, true);
+                            networkPortItem.PropertyAction = () => ExportData.WriteProperty(XmlNames.ExchangePropertyNameNumber, portNumber, true);
                         }
                         break;
                     case HwUnit:
@@ -394,8 +393,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 if (dsNumberPropertyInfo != null)
                 {
                     var getMethod = dsNumberPropertyInfo.GetGetMethod(true);
-                    var dsNumberString2 = getMethod.Invoke(position, new object[0]);
-                    dsNumberString = Convert.ToString(dsNumberString2, ApplicationDataExporter.UsedCulture);
+                    var dsNumber = getMethod.Invoke(position, new object[0]);
+                    dsNumberString = Convert.ToString(dsNumber, ApplicationDataExporter.UsedCulture);
                 }
             }
             return dsNumberString;
@@ -459,14 +458,14 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     }
                     foreach (IPin connectorPin in channelItem.Pins)
                     {
-                        var PinParameter = connectorPin.Name.Split(',');
-                        if (PinParameter.Length != 2)
+                        var pinNameParts = connectorPin.Name.Split(',');
+                        if (pinNameParts.Length != 2)
                         {
                             Console.Error.WriteLine(string.Format("Unexpected pin name \"{0}\". Should contain exactly one comma.", connectorPin.Name));
                             continue;
                         }
-                        string connectorName = PinParameter[0];
-                        string pinName = PinParameter[1];
+                        string connectorName = pinNameParts[0];
+                        string pinName = pinNameParts[1];
                         if (!connectorPins.TryGetValue(unitItem.Reference, out unitPins))
                         {
                             unitPins = new Dictionary<string, object>();
@@ -537,8 +536,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             foreach (var potentialName in channelItem.PinRoles)
             {
                 var potentialItem = item.AddChild(XmlNames.ExchangeRelationNameToReferencedElements, XmlNames.ExchangeEntityTypePotential, null, false);
-                var potentialName1 = potentialName;
-                potentialItem.PropertyAction = () => ExportData.WriteProperty(XmlNames.ExchangePropertyPotentialRoles, nameMapping[potentialName1], true);
+                potentialItem.PropertyAction = () => ExportData.WriteProperty(XmlNames.ExchangePropertyPotentialRoles, nameMapping[potentialName], true);
             }
         }
     }
