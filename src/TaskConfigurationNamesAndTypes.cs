@@ -1,5 +1,4 @@
 using System.Linq;
-using torneTec.ConfigurationDesk.ApplicationDataExporter;
 
 namespace torneTec.ConfigurationDesk.ApplicationDataExporter
   {
