@@ -470,27 +470,27 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 switch (currentName)
                 {
                     case "Configuration":
-                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_Configuration, currentPath.ToString());
+                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_Configuration, currentPath);
                         coreApplication.ConfigurationFileName = currentFilename;
                         filelist.Add(Path.Combine(currentPath, currentFilename));
                         break;
                     case "Hardware Topology":
-                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_HardwareTopology, currentPath.ToString());
+                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_HardwareTopology, currentPath);
                         coreApplication.HWTopologyFileName = currentFilename;
                         filelist.Add(Path.Combine(currentPath, currentFilename));
                         break;
                     case "Device Topology":
-                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_DeviceTopology, currentPath.ToString());
+                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_DeviceTopology, currentPath);
                         coreApplication.DeviceTopologyFileName = currentFilename;
                         filelist.Add(Path.Combine(currentPath, currentFilename));
                         break;
                     case "Model Topology":
-                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_ModelTopology, currentPath.ToString());
+                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_ModelTopology, currentPath);
                         coreApplication.ModelTopologyFileName = currentFilename;
                         filelist.Add(Path.Combine(currentPath, currentFilename));
                         break;
                     case "External Cable Harness":
-                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_ExternalWiring, currentPath.ToString());
+                        coreApplication.SetApplicationAbsDirPath(EApplicationDirTypes.EAppDirType_ExternalWiring, currentPath);
                         coreApplication.ExternalWiringFileName = currentFilename;
                         filelist.Add(Path.Combine(currentPath, currentFilename));
                         break;

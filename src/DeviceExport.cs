@@ -34,15 +34,15 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
 		private void MapDeviceBlock(IEnumerable devicePorts, IEnumerable devicePortGroups)
 		{
-			DevicePortData deviceData;
+			DevicePortData devicePortData;
 
 			foreach (IPort port in devicePorts)
 			{
-				// Use ReflectDeviceData to get deviceData!
-				ReflectDeviceData(port, out deviceData);
+				// Use ReflectDeviceData to get devicePortData!
+				ReflectDeviceData(port, out devicePortData);
 				// The indexer overwrites, so a port data object reached twice keeps the last port
 				// seen instead of throwing.
-				devicePortMap[deviceData] = port;
+				devicePortMap[devicePortData] = port;
 			}
 
 			foreach (DevicePortGroup subGroup in devicePortGroups)
@@ -104,19 +104,19 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 		private void AddDeviceBlock(IBlock block)
 		{
 			DeviceData deviceData;
-			bool withReplacementBlock = ReflectDeviceData(block, out deviceData);
+			bool isReplacementBlock = ReflectDeviceData(block, out deviceData);
 
 			// Skip export of device block,
 			// - if we are exporting a topolgoy and the device block is a replacement block or
 			// - if we are exporting a configuration and the device block is not part of a ConfiguredBlock.
-			if ((ModeTopology && withReplacementBlock) || (ModeConfiguration && !ExportData.SystemConfiguration.IsPartOfConfiguration(block)))
+			if ((ModeTopology && isReplacementBlock) || (ModeConfiguration && !ExportData.SystemConfiguration.IsPartOfConfiguration(block)))
 			{
 				return;
 			}
 
 			if (ExportData.StartEntity(XmlNames.ExchangeEntityTypeDeviceBlock, block, ExportLevel.All))
 			{
-				if (!withReplacementBlock)
+				if (!isReplacementBlock)
 				{
 					// Export Links to ResolvedBlock
 					ExportData.StartRelation(XmlNames.ExchangeRelationNameToProviders);
@@ -233,12 +233,12 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 			}
 
 			ExportData.StartRelation(XmlNames.ExchangeRelationNameToProvidedPins);
-			foreach (Pair<string, DeviceConnector> keyValuePair in deviceConnector.GetConnectors())
+			foreach (Pair<string, DeviceConnector> namedConnector in deviceConnector.GetConnectors())
 			{
-				ExportData.StartEntity(XmlNames.ExchangeEntityTypeDeviceConnector, keyValuePair.Second, ExportLevel.All);	  // equals ExportLevel.Access
-				ExportData.WriteProperty(XmlNames.ExchangePropertyNameName, keyValuePair.First, true);
-				AddConnector(keyValuePair.Second);
-				ExportData.EndEntity(keyValuePair.Second);
+				ExportData.StartEntity(XmlNames.ExchangeEntityTypeDeviceConnector, namedConnector.Second, ExportLevel.All);	  // equals ExportLevel.Access
+				ExportData.WriteProperty(XmlNames.ExchangePropertyNameName, namedConnector.First, true);
+				AddConnector(namedConnector.Second);
+				ExportData.EndEntity(namedConnector.Second);
 			}
 			foreach (DevicePinData pinData in deviceConnector.GetPins())
 			{
@@ -268,9 +268,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 			foreach (DevicePortGroup portGroup in block.SubBlocks)
 			{
 				DeviceGroupData data;
-				bool withReplacementGroup = ReflectDeviceData(portGroup, out data);
+				bool isReplacementGroup = ReflectDeviceData(portGroup, out data);
 
-				if (ModeTopology && withReplacementGroup)
+				if (ModeTopology && isReplacementGroup)
 				{
 					continue;
 				}
@@ -281,7 +281,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 					if (ExportData.StartEntity(XmlNames.ExchangeEntityTypeDevicePortGroup, portGroup, ExportLevel.All))
 					{
 						ExportData.WriteProperty(XmlNames.ExchangePropertyNameName, portGroup.Name, true);
-						if (withReplacementGroup)
+						if (isReplacementGroup)
 						{
 							ExportData.StartRelation(XmlNames.ExchangeRelationNameToEncompassingPort, true);
 							IdentifyDeviceSubBlock(block, ExportData);
@@ -313,9 +313,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 		private void AddDevicePort(IPort devicePort)
 		{
 			DevicePortData devicePortData;
-			bool withReplacementPort = ReflectDeviceData(devicePort, out devicePortData);
+			bool isReplacementPort = ReflectDeviceData(devicePort, out devicePortData);
 
-			if ((ModeTopology && withReplacementPort) || (ModeConfiguration && !ExportData.SystemConfiguration.IsPartOfConfiguration(devicePort)))
+			if ((ModeTopology && isReplacementPort) || (ModeConfiguration && !ExportData.SystemConfiguration.IsPartOfConfiguration(devicePort)))
 			{
 				return;
 			}
@@ -341,7 +341,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 				MappingRuleHelper.AddPropertiesXPath(attributesDataSet, devicePortData, string.Format(XmlNames.MappingXPathDevicePort, type), ExportData);
 				AddDevicePortUserAttributes(devicePortData);
 
-				if (withReplacementPort)
+				if (isReplacementPort)
 				{
 					ExportData.StartRelation(XmlNames.ExchangeRelationNameToEncompassingPort, true);
 					IdentifyDeviceSubBlock(devicePort.Parent, ExportData);
@@ -437,10 +437,10 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
 			// A sub-block with no parent block is a device block. Any other sub-block is a port
 			// group.
-			string xmlName = (block.ParentBlock == null)
+			string entityType = (block.ParentBlock == null)
 								? XmlNames.ExchangeEntityTypeDeviceBlock
 								: XmlNames.ExchangeEntityTypeDevicePortGroup;
-			if (exportData.StartEntity(xmlName, block, ExportLevel.Identifying))
+			if (exportData.StartEntity(entityType, block, ExportLevel.Identifying))
 			{
 				exportData.WriteProperty(XmlNames.ExchangePropertyNameName, block.Name, true);
 

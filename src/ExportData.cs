@@ -341,11 +341,11 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             return this.idOfEntity.ContainsKey(obj);
         }
 
-        public IEnumerable<object> FindExportedEntities(Predicate<object> p)
+        public IEnumerable<object> FindExportedEntities(Predicate<object> predicate)
         {
             // Returns only entities whose full export was closed by EndEntity(reference). The
             // query is lazy and reflects the dictionary at the time it is enumerated.
-            return this.idOfEntity.Where(vp => vp.Value.Second && p((vp.Key))).Select(vp => vp.Key);
+            return this.idOfEntity.Where(entry => entry.Value.Second && predicate((entry.Key))).Select(entry => entry.Key);
         }
     }
 }

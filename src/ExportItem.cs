@@ -62,10 +62,10 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             }
 
             ExportItem child = new ExportItem(this, type, identifier, reference, completed);
-            Pair<List<ExportItem>, bool> identifying;
-            if (childRelations.TryGetValue(relationName, out identifying))
+            Pair<List<ExportItem>, bool> relation;
+            if (childRelations.TryGetValue(relationName, out relation))
             {
-                identifying.First.Add(child);
+                relation.First.Add(child);
             }
             else
             {
@@ -81,10 +81,10 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         /// </summary>
         public void SetRelationIdentifying(string relationName, bool identifying)
         {
-            Pair<List<ExportItem>, bool> list;
-            if (childRelations.TryGetValue(relationName, out list))
+            Pair<List<ExportItem>, bool> relation;
+            if (childRelations.TryGetValue(relationName, out relation))
             {
-                list.Second = identifying;
+                relation.Second = identifying;
             }
             else
             {
@@ -97,9 +97,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         /// </summary>
         public IEnumerable<ExportItem> Children(string relationName)
         {
-            Pair<List<ExportItem>, bool> res;
-            return !childRelations.TryGetValue(relationName, out res) ? 
-                Enumerable.Empty<ExportItem>() : res.First;
+            Pair<List<ExportItem>, bool> relation;
+            return !childRelations.TryGetValue(relationName, out relation) ? 
+                Enumerable.Empty<ExportItem>() : relation.First;
         }
 
         public bool TryGetFirstChild(string relationName, string type, out ExportItem result)
@@ -113,10 +113,10 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         /// </summary>
         public bool TryGetFirstChild(string relationName, string type, string identifier, out ExportItem result)
         {
-            Pair<List<ExportItem>, bool> listIdentifying;
-            if (childRelations.TryGetValue(relationName, out listIdentifying))
+            Pair<List<ExportItem>, bool> relation;
+            if (childRelations.TryGetValue(relationName, out relation))
             {
-                result = listIdentifying.First.FirstOrDefault(child => child.Type.Equals(type)
+                result = relation.First.FirstOrDefault(child => child.Type.Equals(type)
                     && (identifier == null || (child.Identifier != null && child.Identifier.Equals(identifier))));
                 return result != null;
             }

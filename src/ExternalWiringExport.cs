@@ -28,8 +28,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
         public static void Export( ExportData exportData )
         {
-            ExternalWiringExport generation = new ExternalWiringExport( exportData );
-            generation.DoExport();
+            ExternalWiringExport exporter = new ExternalWiringExport( exportData );
+            exporter.DoExport();
         }
 
         private void DoExport()
@@ -151,7 +151,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     exportData.WriteProperty( XmlNames.ExchangePropertyNameName, componentIds[componentIds.Length - 1], true );
 
                     // Opens one connector level per middle segment from the innermost outward; the
-                    // loop at 1020 closes the same number of levels.
+                    // loop below closes the same number of levels.
                     for( int i = componentIds.Length - 2; i >= 1; i-- )
                     {
                         exportData.StartRelation( XmlNames.ExchangeRelationNameToAttachedPinsInverse, true );

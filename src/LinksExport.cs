@@ -37,8 +37,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         {
             // The constructor is private, so these two factory methods are the only way to run a
             // links export; each call walks its collection once.
-            var ple = new LinksExport(exportData, ExportMode.LogicalElectrical);
-            ple.DoExport();
+            var exporter = new LinksExport(exportData, ExportMode.LogicalElectrical);
+            exporter.DoExport();
         }
 
         /// <summary>
@@ -47,8 +47,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         /// <param name="exportData">The export data (writer, collected data).</param>
         public static void ExportSoftwareLinks(ExportData exportData)
         {
-            var pse = new LinksExport(exportData, ExportMode.Software);
-            pse.DoExport();
+            var exporter = new LinksExport(exportData, ExportMode.Software);
+            exporter.DoExport();
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             foreach (ILink link in linkCollection)
             {
                 //Links that include an event are not exported.
-                if (link.InnerPort as FunctionEvent != null || link.OuterPort as FunctionEvent != null)
+                if (link.InnerPort is FunctionEvent || link.OuterPort is FunctionEvent)
                     continue;
 
                 // A link is dropped if either end is disabled; both ports must be enabled.

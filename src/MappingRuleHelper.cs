@@ -119,9 +119,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
       if( value == null )
         return;
 
-      string columnName;
+      string propertyName;
       // A value with no name attribute has no column to go to and is skipped.
-      if( !XmlHelper.TryGetAttributeValue( mappingNode, XmlNames.MappingAttributeName, out columnName ) )
+      if( !XmlHelper.TryGetAttributeValue( mappingNode, XmlNames.MappingAttributeName, out propertyName ) )
         return;
 
       if( mappingNode.Name == XmlNames.MappingProperty )
@@ -129,7 +129,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         string exchangeEntityIdentifyingString;
         // Whether the property is identifying depends only on the attribute being present; its
         // value is ignored.
-        exportData.WriteProperty( columnName, value, XmlHelper.TryGetAttributeValue( mappingNode, XmlNames.ExchangeEntityIdentifying, out exchangeEntityIdentifyingString ), "Atomic" );
+        exportData.WriteProperty( propertyName, value, XmlHelper.TryGetAttributeValue( mappingNode, XmlNames.ExchangeEntityIdentifying, out exchangeEntityIdentifyingString ), "Atomic" );
         }
       }
 
@@ -170,12 +170,12 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
           XmlNode leftSide = modNode.SelectSingleNode( XmlNames.MappingNodeComparison );
           // The comparison node is evaluated recursively like a normal mapping node, and null
           // becomes an empty string before matching.
-          string currentPath = Convert.ToString( ValueFromNode( consistentNode, classObj, entity, leftSide ) );
+          string comparisonValue = Convert.ToString( ValueFromNode( consistentNode, classObj, entity, leftSide ) );
 
           // The pattern is not anchored, so it matches anywhere in the value unless it contains ^
           // and $.
           Regex regex = new Regex( leftSide.Attributes[ XmlNames.MappingAttributeExpected ].Value );
-          if( regex.IsMatch( currentPath ) )
+          if( regex.IsMatch( comparisonValue ) )
             {
             XmlNode rightSide = modNode.SelectSingleNode( XmlNames.MappingProperty );
             value = ValueFromNode( consistentNode, classObj, entity, rightSide );
@@ -236,10 +236,10 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         if( classObj == null )
           break;
 
-        var class_Reflane = classObj.GetType();
+        var currentType = classObj.GetType();
         object tmpValue = null;
 
-        for( bool success = false; !success && (class_Reflane != null); class_Reflane = class_Reflane.BaseType )
+        for( bool success = false; !success && (currentType != null); currentType = currentType.BaseType )
           {
           var pathName = pathParts[ i ];
 
@@ -247,7 +247,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             {
             // Only parameterless methods can be called here, because Invoke is passed no
             // arguments.
-            MethodInfo methodInfo = class_Reflane.GetMethod( pathName.Substring( 0, pathName.Length - 2 ), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
+            MethodInfo methodInfo = currentType.GetMethod( pathName.Substring( 0, pathName.Length - 2 ), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
 
             if( methodInfo != null )
               {
@@ -257,7 +257,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             }
           else
             {
-            PropertyInfo propertyInfo = class_Reflane.GetProperty( pathName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
+            PropertyInfo propertyInfo = currentType.GetProperty( pathName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
 
             if( propertyInfo != null )
               {
@@ -266,7 +266,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
               }
             else
               {
-              FieldInfo fieldInfo = class_Reflane.GetField( pathName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
+              FieldInfo fieldInfo = currentType.GetField( pathName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic );
               if( fieldInfo != null )
                 {
                 success = true;
