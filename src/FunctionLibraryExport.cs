@@ -111,8 +111,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         /// <returns>true, when a custom function is present false if not</returns>
         public static bool IsCustomFunction(FunctionBlock functionBlock)
         {
-            bool result = functionBlock.GetConfigParameter("GenerateUserCodeFile") != null;
-            return result;
+            return functionBlock.GetConfigParameter("GenerateUserCodeFile") != null;
         }
 
         /// <summary>
@@ -488,7 +487,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                         if (wavetables != null)
                         {
                             string digitalModeString = "false";
-                            uint maximum_size = 0;
+                            uint maximumSize = 0;
                             if (functionBlock.FunctionBlockTypeName == FbTypeNames.DigOutWavetable)
                             {
                                 digitalModeString = "true"; // if it's a digital WT
@@ -523,7 +522,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                                         this.ExportData.WriteProperty("NumberOfValues", values.Length, false);
                                         // The block-level NumberOfValues written below is the
                                         // length of the longest wavetable.
-                                        maximum_size = Math.Max(maximum_size, (uint)values.Length);
+                                        maximumSize = Math.Max(maximumSize, (uint)values.Length);
                                         this.ExportData.WriteProperty("Values", values, false);
                                     }
 
@@ -533,7 +532,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                                 }
 
                                 this.ExportData.EndRelation();
-                                this.ExportData.WriteProperty("NumberOfValues", maximum_size, false);
+                                this.ExportData.WriteProperty("NumberOfValues", maximumSize, false);
                             }
                         }
 
@@ -880,23 +879,23 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 : new Func<ChannelRequest, bool>((cr) => true);
 
             // Add assigned hardware resources to parent stack element
-            IList<ITreeItem> resProv = new List<ITreeItem>();
+            IList<ITreeItem> mappedChannels = new List<ITreeItem>();
             foreach (ChannelRequest request in this.ExportData.SystemConfiguration.HwResourceManagement.Requirements.GetHwRequirements(functionBlock))
             {
                 ITreeItem channel = this.ExportData.SystemConfiguration.HwResourceManagement.GetMappedChannel(request);
                 if ((channel != null) && (channel.State != ItemState.NotProvided) && requestFilter(request))
                 {
-                    resProv.Add(channel);
+                    mappedChannels.Add(channel);
                 }
             }
 
             // In configuration mode no resource provider is added. Hardware reaches the export
             // there through the channel requests instead.
-            if (resProv.Any() && !this.ModeConfiguration)
+            if (mappedChannels.Any() && !this.ModeConfiguration)
             {
                 // Check for reference. When for a specific resource, no reference could be found, it does not exist in XIL API Topology data (maybe adding a block in an Update Step).
                 HashSet<object> references = new HashSet<object>();
-                foreach (ITreeItem channel in resProv)
+                foreach (ITreeItem channel in mappedChannels)
                 {
                     object reference;
                     if (!this.ExportData.ReferenceParent.TryGetValue(channel, out reference))
@@ -1103,8 +1102,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     // is used unchanged as the pattern.
                     string expectedChannelRequestPattern = flexRayChannel.Replace(logicalSignalName, @"^.+/FlexRay_CTR$1_$2$"); // a bit tricky but handy here
                     Regex expectedChannelRequest = new Regex(expectedChannelRequestPattern);
-                    bool ret = expectedChannelRequest.IsMatch(request.Id);
-                    return ret;
+                    return expectedChannelRequest.IsMatch(request.Id);
                 }
 
                 if (functionBlockTypeName == FbTypeNames.LambdaDcr)
@@ -1186,7 +1184,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             if (isCustomFunction)
             {
                 // Since the signalconditioning names are not standarized we construct them by their type name and their hardware required resources
-                List<Pair<string, Func<SignalPort, bool>>> schemeFunctions = new List<Pair<string, Func<SignalPort, bool>>>();
+                List<Pair<string, Func<SignalPort, bool>>> signalConditionings = new List<Pair<string, Func<SignalPort, bool>>>();
                 // An unresolved custom function produces no conditionings at all, so its ports and
                 // channels are not exported.
                 if (!IsUnresolved(functionBlock))
@@ -1197,7 +1195,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     {
                         DefaultTypePlugin plugin = (DefaultTypePlugin)functionBlock.Parent.Plugin;
                         var fileReader = (CustomFunctionType)MappingRuleHelper.ValueFromObject(plugin, "fileReader");
-                        Dictionary<string, List<SignalPort>> gathering = new Dictionary<string, List<SignalPort>>();
+                        Dictionary<string, List<SignalPort>> portsByResourceType = new Dictionary<string, List<SignalPort>>();
 
                         foreach (T_SignalPort signalPort in fileReader.CustomFunctionBlock.ElectricalInterface.SignalPorts) // iterates SignalPorts
                         {
@@ -1208,12 +1206,12 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                                 if (res != null)
                                 {
                                     var type = res.ResourceType.ToString();
-                                    if (!gathering.ContainsKey(type))
+                                    if (!portsByResourceType.ContainsKey(type))
                                     {
-                                        gathering.Add(type, new List<SignalPort>());
+                                        portsByResourceType.Add(type, new List<SignalPort>());
                                     }
 
-                                    var list = gathering[type];
+                                    var list = portsByResourceType[type];
                                     // First() throws if the description file lists a port name
                                     // that the block does not have.
                                     list.Add((SignalPort)signalPorts.First(sp => sp.Name == signalPort.Name));
@@ -1225,16 +1223,16 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                         int i = 1;
                         foreach (string type in types)
                         {
-                            Func<SignalPort, bool> schemeIsIt = IsSignalPortInSignalConditioning(gathering, type);
+                            Func<SignalPort, bool> portFilter = IsSignalPortInSignalConditioning(portsByResourceType, type);
                             // Conditionings are numbered from 1 in the order of the distinct
                             // resource types, for example "TypeName_1" and "TypeName_2".
-                            schemeFunctions.Add(new Pair<string, Func<SignalPort, bool>>(functionBlockTypeName + "_" + i, schemeIsIt));
+                            signalConditionings.Add(new Pair<string, Func<SignalPort, bool>>(functionBlockTypeName + "_" + i, portFilter));
                             i++;
                         }
                     }
                 }
 
-                return schemeFunctions;
+                return signalConditionings;
             }
 
             // Here begins the default case for non custom functions
@@ -1301,13 +1299,12 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         /// <returns>The signal condition. </returns>
         private static Func<SignalPort, bool> IsSignalPortInSignalConditioning(Dictionary<string, List<SignalPort>> dict, string channelType)
         {
-            Func<SignalPort, bool> sigCond = (signalPort) =>
+            return (signalPort) =>
             {
                 // The dictionary lookup throws for a resource type with no ports gathered, that
                 // is, a type that no port references.
                 return dict[channelType].Contains(signalPort);
             };
-            return sigCond;
         }
 
         /// <summary>
@@ -1317,7 +1314,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         /// <returns>Name of LogicalSignal (and Signal)</returns>
         private static string CreateLogicalSignalNameFromPort(IPluginBasePort signalPort)
         {
-            string sportname = signalPort.Name;
+            string portName = signalPort.Name;
             string typeName = signalPort.FunctionBlock.Parent.Id.typeName;
             List<Pair<string, string>> fallbackReplacements = new List<Pair<string, string>>();
 
@@ -1363,9 +1360,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             foreach (Pair<string, string> replacement in fallbackReplacements)
             {
                 Regex regex = new Regex(replacement.First);
-                if (regex.IsMatch(sportname))
+                if (regex.IsMatch(portName))
                 {
-                    return regex.Replace(sportname, replacement.Second);
+                    return regex.Replace(portName, replacement.Second);
                 }
             }
             // This is reached only when none of the type-specific patterns match, for example a
@@ -1478,11 +1475,11 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 return "High Reference";
             }
 
-            var digitaloutput = ((IPluginBlockStructureElement)signalPort.FunctionBlock).GetConfigParameterValue("PluginSection\\DigitalOutputMode");
+            var digitalOutputMode = ((IPluginBlockStructureElement)signalPort.FunctionBlock).GetConfigParameterValue("PluginSection\\DigitalOutputMode");
             // This throws when DigitalOutputMode is missing. Only the exact value "Switch",
             // compared ignoring case, gives "High Reference".
-            string x = digitaloutput.ToString();
-            if (string.Compare(x, "Switch", true, CultureInfo.InvariantCulture) == 0)
+            string digitalOutputModeString = digitalOutputMode.ToString();
+            if (string.Compare(digitalOutputModeString, "Switch", true, CultureInfo.InvariantCulture) == 0)
             {
                 return "High Reference";
             }
@@ -1582,14 +1579,14 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
                     // Relation to conditioning
                     exportData.StartRelation(XmlNames.ExchangeRelationNameToEncompassingPort, true);
-                    object referenceChannelset;
-                    if (!exportData.ReferenceParent.TryGetValue(reference, out referenceChannelset))
+                    object signalConditioningReference;
+                    if (!exportData.ReferenceParent.TryGetValue(reference, out signalConditioningReference))
                     {
                         // actually should not happen, because logical signal is part of a topology
                         Console.Error.WriteLine("Logical signal does not reference its signal conditioning");
                     }
 
-                    if (exportData.StartEntity(XmlNames.ExchangeEntityTypeSignalConditioning, referenceChannelset, ExportLevel.Identifying))
+                    if (exportData.StartEntity(XmlNames.ExchangeEntityTypeSignalConditioning, signalConditioningReference, ExportLevel.Identifying))
                     {
                         // Signal Conditioning should still provide reference to XMSE.
                         // But X2Model API concept is on the way to extinguish this and is not urgent at the moment.
@@ -1689,12 +1686,11 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                             channelRequest,
                             true);
 
-                        ChannelRequest reference = channelRequest;
                         itemReq.PropertyAction = () =>
                         {
                             // Only map, used properties in exchange format
                             MappingRuleHelper.AddPropertiesXPath(
-                            reference,
+                            channelRequest,
                             string.Format(XmlNames.MappingXPathIOChannelRequest, functionBlock.FunctionBlockTypeName),
                             this.ExportData);
                         };
@@ -1801,18 +1797,18 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
                                     foreach (var port in block.InnerPorts.Cast<IPort>().Where(p => p.Enabled))
                                     {
-                                        var tname = Convert.ToString(port.Properties.GetValue("PortReadOnlyParameters\\TranslatedName").Value);
+                                        var translatedName = Convert.ToString(port.Properties.GetValue("PortReadOnlyParameters\\TranslatedName").Value);
                                         string id;
                                         if (name.Equals("Memberships"))
                                         {
                                             Regex regex = new Regex(@"Membership (\d+)( State)?");
-                                            var matches = regex.Match(tname);
+                                            var match = regex.Match(translatedName);
                                             // Example: "Membership 3 State" gives "Membership
                                             // 3/Status", and "Membership 3" gives "Membership
                                             // 3/Enable". A name that does not match yields
                                             // "Membership /Enable".
-                                            var num = matches.Groups[1].Value;
-                                            if (!matches.Groups[2].Success) // the enable parameter
+                                            var num = match.Groups[1].Value;
+                                            if (!match.Groups[2].Success) // the enable parameter
                                             {
                                                 id = "Membership " + num + "/Enable";
                                             }
@@ -1823,7 +1819,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                                         }
                                         else
                                         {
-                                            id = flexRayEnabledParameters.TryGetValue(tname, out var newValue) ? newValue : tname;
+                                            id = flexRayEnabledParameters.TryGetValue(translatedName, out var newValue) ? newValue : translatedName;
                                         }
 
                                         list.Add(id);
@@ -1896,12 +1892,12 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                 {
                     bool addingFunctionPortEventForFunctionFlexRay = false;
 
-                    string exchFormatClassFselected = XmlNames.ExchangeEntityTypeFunction; // let that be fallback
+                    string functionEntityType = XmlNames.ExchangeEntityTypeFunction; // let that be fallback
 
                     // The FlexRay check uses the parent block when there is one, because functions
                     // sit inside a group of the FlexRay block.
-                    FunctionBlock funBlockfunBlockType = (functionBlock.ParentBlock ?? functionBlock) as FunctionBlock;
-                    if (funBlockfunBlockType != null && funBlockfunBlockType.FunctionBlockTypeName == FbTypeNames.FlexRay)
+                    FunctionBlock owningFunctionBlock = (functionBlock.ParentBlock ?? functionBlock) as FunctionBlock;
+                    if (owningFunctionBlock != null && owningFunctionBlock.FunctionBlockTypeName == FbTypeNames.FlexRay)
                     {
                         var config = (IConsistentNode)((IConsistentNode)function.ConfigData["ConfigParameters"])["PluginSection"];
 
@@ -1930,10 +1926,9 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                             if (fePort.Enabled)
                             {
                                 ExportItem addedFP = this.itemStack.ElementAt(1).AddChild(XmlNames.ExchangeRelationNameToProvidedEvents, XmlNames.ExchangeEntityTypeEventPort, fePort, true);
-                                var eventPort1 = fePort;
                                 addedFP.PropertyAction = () =>
                                 {
-                                    MappingRuleHelper.AddPropertiesXPath(eventPort1, string.Format(XmlNames.MappingXPathFunctionEventPort, function.Name), this.ExportData);
+                                    MappingRuleHelper.AddPropertiesXPath(fePort, string.Format(XmlNames.MappingXPathFunctionEventPort, function.Name), this.ExportData);
                                 };
                             }
 
@@ -2083,7 +2078,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                                             enableTaskExecution);
                             };
 
-                            exchFormatClassFselected = "SynchronizationTaskFunction";
+                            functionEntityType = "SynchronizationTaskFunction";
                         }
 
                         if (function.Name.Equals("Memberships"))
@@ -2111,15 +2106,14 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
                             foreach (var membership in memberships)
                             {
-                                var membershipReference = membership;
                                 ExportItem tmpMembership = memFunction.AddChild(
                                     XmlNames.ExchangeRelationNameToProvidedElements,
                                     "MembershipFunction",
-                                    membershipReference,
+                                    membership,
                                     true);
                                 tmpMembership.PropertyAction = () =>
                                 {
-                                    this.ExportData.WriteProperty("Name", "Membership " + membershipReference.Key, true);
+                                    this.ExportData.WriteProperty("Name", "Membership " + membership.Key, true);
                                 };
                                 foreach (var port in membership)
                                 {
@@ -2137,7 +2131,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                             }
 
                             // get ids, controller mode and membership status-out information
-                            var flexrayComLink = funBlockfunBlockType.AssociatedLinks.Select(l => l.OuterPort).Single(p => p.OwnType.Equals("FlexRayConfig"));
+                            var flexrayComLink = owningFunctionBlock.AssociatedLinks.Select(l => l.OuterPort).Single(p => p.OwnType.Equals("FlexRayConfig"));
                             var genericConfigData = (IConsistentNode)flexrayComLink.Properties["GenericConfigData"];
                             var membershipConfig = genericConfigData.GetNode("Memberships");
                             bool enableStatusOutport = GetValue(membershipConfig, "EnableStatusOutport", 0.0) == 1.0;
@@ -2213,11 +2207,10 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                                 XmlNames.ExchangeEntityTypeEventPort,
                                 port,
                                 true);
-                            var eventPort1 = port;
                             item.PropertyAction = () =>
                             {
                                 MappingRuleHelper.AddPropertiesXPath(
-                                   eventPort1,
+                                   port,
                                    string.Format(XmlNames.MappingXPathFunctionEventPort, function.Name),
                                    this.ExportData);
                             };
@@ -2243,7 +2236,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     {
                         ExportItem item = this.itemStack.Peek().AddChild(
                             XmlNames.ExchangeRelationNameToProvidedElements,
-                            exchFormatClassFselected,
+                            functionEntityType,
                             functionReference,
                             true);
                         item.PropertyAction = () =>
@@ -2388,24 +2381,24 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     {
                         if (functionPort != null)
                         {
-                            string name;
+                            string entityType;
 
                             switch (functionPort.OwnType)
                             {
                                 case "FlexRayConfig":
                                 case "CANMM":
                                 case "LINMM":
-                                    name = XmlNames.ExchangeEntityTypeFunctionPortConfiguration;
+                                    entityType = XmlNames.ExchangeEntityTypeFunctionPortConfiguration;
                                     break;
                                 default:
-                                    name = XmlNames.ExchangeEntityTypeFunctionPort;
+                                    entityType = XmlNames.ExchangeEntityTypeFunctionPort;
                                     break;
                             }
 
                             // Create item for function port
                             ExportItem item = this.itemStack.Peek().AddChild(
                                 XmlNames.ExchangeRelationNameToProvidedElements,
-                                name,
+                                entityType,
                                 port,
                                 true);
 
