@@ -67,8 +67,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             {
                 PropertyInfo compilerSettingsPropInfo = bc.GetType().GetProperty("compilerSettings", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
                 var compilerSettings = compilerSettingsPropInfo.GetGetMethod(true).Invoke(bc, new object[] { });
-                FieldInfo compilerSettingRootNodePropInfo = compilerSettings.GetType().GetField("compilerSettingsRootNode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-                var compilerSettingsRootNode = (ConsistentNode)compilerSettingRootNodePropInfo.GetValue(compilerSettings);
+                FieldInfo compilerSettingsRootNodeFieldInfo = compilerSettings.GetType().GetField("compilerSettingsRootNode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+                var compilerSettingsRootNode = (ConsistentNode)compilerSettingsRootNodeFieldInfo.GetValue(compilerSettings);
 
                 this.AddApplicationProcessOptions(compilerSettingsRootNode, bc);
             }
@@ -89,8 +89,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             ConsistentNode taskStartupConfiguration = (ConsistentNode)contextsElements["TaskStartupConfiguration"];
 
             exportData.StartEntity(XmlNames.ExchangeEntityTypeRealTimeApplicationOptions, null, ExportLevel.All);
-            MappingRuleHelper.AddPropertiesXPath((IConsistentNode)taskStartupConfiguration, XmlNames.MappingXPathRealTimeApplicationOption, this.exportData);
-            MappingRuleHelper.AddPropertiesXPath((IConsistentNode)buildConfigData, XmlNames.MappingXPathRealTimeApplicationOption, this.exportData);
+            MappingRuleHelper.AddPropertiesXPath(taskStartupConfiguration, XmlNames.MappingXPathRealTimeApplicationOption, this.exportData);
+            MappingRuleHelper.AddPropertiesXPath(buildConfigData, XmlNames.MappingXPathRealTimeApplicationOption, this.exportData);
             exportData.EndEntity();
         }
 
@@ -110,18 +110,18 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             // must run first, as DoExport in ModelExport arranges.
             var propInfo = buildConfig.GetType().GetProperty("assignedModelsList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             var assignedModelsList = (IEnumerable<object>)propInfo.GetValue(buildConfig, null);
-            foreach (var obj in assignedModelsList)
+            foreach (var assignedModel in assignedModelsList)
             {
-                var implementationPackage = obj as IBuildConfigTreeElement;
+                var implementationPackage = assignedModel as IBuildConfigTreeElement;
                 if (implementationPackage != null)
                 {
                     // Matching is by name, and only the first application process with that name
                     // gets the option set. Items that are not build config elements, and names
                     // with no analysed process, are ignored.
-                    var anlaizedConfiguration = taskConfigAnalizer.AnalizedConfigurations.FirstOrDefault(ac => ac.ApplicationProcess.Name.Equals(implementationPackage.Name));
-                    if (anlaizedConfiguration != null)
+                    var analizedConfiguration = taskConfigAnalizer.AnalizedConfigurations.FirstOrDefault(ac => ac.ApplicationProcess.Name.Equals(implementationPackage.Name));
+                    if (analizedConfiguration != null)
                     { 
-                        anlaizedConfiguration.ApplicationProcess.AssignedApplicationProcessOptions.Add(buildConfig);
+                        analizedConfiguration.ApplicationProcess.AssignedApplicationProcessOptions.Add(buildConfig);
                     }
                 }
             }

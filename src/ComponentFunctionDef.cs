@@ -82,14 +82,14 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 		/// A static counter shared by all component functions; the first GetNextNumber after a
 		/// reset returns 1.
 		/// </summary>
-		static int ct = 0;
+		static int lastNumber = 0;
 
 		/// <summary>
 		/// Resets the number to 0.
 		/// </summary>
         public static void ResetNumber()
         {
-            ct = 0;
+            lastNumber = 0;
         }
 
 		/// <summary>
@@ -97,7 +97,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 		/// </summary>
 		public static int GetNextNumber()
 		{
-			return ct += 1;
+			return lastNumber += 1;
 		}
 
         /// <summary>

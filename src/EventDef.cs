@@ -35,7 +35,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 		/// The counter is static and shared by all instances; call ResetNumber before each export
 		/// so numbering starts again at 1.
 		/// </summary>
-		static int ct = 0;
+		static int lastNumber = 0;
 		public SoftwareEventDef()
 			: base( EventDefType.SoftwareEvent )
 		{
@@ -48,12 +48,12 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 		/// </summary>
 		public static int GetNextNumber()
 		{
-			return ct += 1;
+			return lastNumber += 1;
 		}
         
         public static void ResetNumber()
         {
-            ct = 0;
+            lastNumber = 0;
         }
 	}
 
@@ -77,7 +77,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 		/// <summary>
 		/// A static counter separate from the software event counter; reset it per export.
 		/// </summary>
-		static int ct = 0;
+		static int lastNumber = 0;
 		public SystemTimerEventDef()
 			: base( EventDefType.SystemTimerEvent )
 		{
@@ -85,12 +85,12 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
 		public static int GetNextNumber()
 		{
-			return ct += 1;
+			return lastNumber += 1;
 		}
         
         public static void ResetNumber()
         {
-            ct = 0;
+            lastNumber = 0;
         }
 	}
 }

@@ -48,9 +48,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
         void DoExport()
         {
             isc = ExportData.SystemConfiguration;
-            // The cast throws if the core application is not an ICoreApplication; a null
-            // ModelConfigManager or a different manager type ends the export quietly.
-            coreApplication = (ICoreApplication) isc.ApplicationId.CoreApplication;
+            // A null ModelConfigManager or a different manager type ends the export quietly.
+            coreApplication = isc.ApplicationId.CoreApplication;
 
             var modelMgt = coreApplication.ModelConfigManager as ModelConfigManager;
             if (modelMgt == null)

@@ -184,8 +184,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
             // Registering the model returns a key into AnalizedConfigurations. The implementation
             // package is read from the analysed entry, not from the tree item.
-            var config = taskConfigAnalizer.AddModelConfiguration(model);
-            var implementationPackage = taskConfigAnalizer.AnalizedConfigurations[config].Model.ImplementationPackage;
+            var configIndex = taskConfigAnalizer.AddModelConfiguration(model);
+            var implementationPackage = taskConfigAnalizer.AnalizedConfigurations[configIndex].Model.ImplementationPackage;
             if (this.ExportData.StartEntity(XmlNames.ExchangeEntityTypeImplementationPackage,
                         implementationPackage, ExportLevel.All))
             {
@@ -676,8 +676,8 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     default:
                         break;
                 }
-                var x = pi.GetIndexParameters();
-                if (x != null && x.Length > 0)
+                var indexParameters = pi.GetIndexParameters();
+                if (indexParameters != null && indexParameters.Length > 0)
                 {
                     continue;
                 }
@@ -703,15 +703,15 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
                     {
                         // The model configuration is found only through a non-public property and
                         // is dumped recursively as its own relation.
-                        var mcproperty = t.GetProperty("ModelConfig", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                        if (mcproperty != null)
+                        var modelConfigProperty = t.GetProperty("ModelConfig", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                        if (modelConfigProperty != null)
                         {
-                            var mc = mcproperty.GetValue(treeItem, null);
-                            if (mc != null)
+                            var modelConfig = modelConfigProperty.GetValue(treeItem, null);
+                            if (modelConfig != null)
                             {
                                 exportData.StartRelation("Property:ModelConfig");
 
-                                dbgWriteTreeItem(mc, true, exportData);
+                                dbgWriteTreeItem(modelConfig, true, exportData);
 
                                 exportData.EndRelation();
                             }

@@ -25,7 +25,7 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             ExportData = exportData;
 
             var systemConfig = ExportData.SystemConfiguration;
-            var app = (ICoreApplication)systemConfig.ApplicationId.CoreApplication;
+            var app = systemConfig.ApplicationId.CoreApplication;
             modelRootPath = app.GetApplicationAbsDirPath(EApplicationDirTypes.Root);
         }
 

@@ -108,18 +108,18 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
                 // currentModelId must not be null. If no top node carries this Id, no task is
                 // analysed, but the writing step below still runs.
-                IObjectBase obj = relApplications.TopNodes.FirstOrDefault(a =>
+                IObjectBase applicationNode = relApplications.TopNodes.FirstOrDefault(a =>
                     currentModelId.Equals(dacId.GetValue(a)));
 
-                if (obj != null)
+                if (applicationNode != null)
                 {
                     // Set in a separate first pass, so every task, including those listed before
                     // PeriodicTask1, is analysed with the same flag.
                     bool periodicTask1Exists = false;
                     //Ermittlung Periodische Task
-                    foreach (IObjectBase objChlid in relApplicationToTask.Children(obj))
+                    foreach (IObjectBase taskNode in relApplicationToTask.Children(applicationNode))
                     {
-                        string id = dacId.GetValue(objChlid);
+                        string id = dacId.GetValue(taskNode);
                         // Ordinal, case-sensitive comparison, so "periodictask1" does not set the
                         // flag.
                         if (String.Equals(id, "PeriodicTask1"))
@@ -131,26 +131,26 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 
                     // Direct tasks are handled before grouped ones. A task that belongs to the
                     // application and also to a group is analysed once, from the direct relation.
-                    foreach (IObjectBase objChild in relApplicationToTask.Children(obj))
+                    foreach (IObjectBase taskNode in relApplicationToTask.Children(applicationNode))
                     {
-                        string id = dacId.GetValue(objChild);
+                        string id = dacId.GetValue(taskNode);
                         // Tasks with a null or empty Id are skipped and never reach the analyser.
                         if (!String.IsNullOrEmpty(id) && !taskIds.Contains(id))
                         {
                             taskIds.Add(id);
-                            AnalizeTaskEntity(taskManager, objChild, id, periodicTask1Exists);
+                            AnalizeTaskEntity(taskManager, taskNode, id, periodicTask1Exists);
                         }
                     }
 
-                    foreach (IObjectBase objChild in relApplicationToGroup.Children(obj))
+                    foreach (IObjectBase groupNode in relApplicationToGroup.Children(applicationNode))
                     {
-                        foreach (IObjectBase objGroupChild in relGroupToTask.Children(objChild))
+                        foreach (IObjectBase groupTaskNode in relGroupToTask.Children(groupNode))
                         {
-                            string id = dacId.GetValue(objGroupChild);
+                            string id = dacId.GetValue(groupTaskNode);
                             if (!String.IsNullOrEmpty(id) && !taskIds.Contains(id))
                             {
                                 taskIds.Add(id);
-                                AnalizeTaskEntity(taskManager, objGroupChild, id, periodicTask1Exists);
+                                AnalizeTaskEntity(taskManager, groupTaskNode, id, periodicTask1Exists);
                             }
                         }
                     }

@@ -123,14 +123,14 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
 		{
 			// Pre-increments the static counter shared by all tasks; the first call after
 			// ResetNumber returns 1.
-			return ct += 1;
+			return lastNumber += 1;
 		}
 
-		static int ct = 0;
+		static int lastNumber = 0;
 
 		public static void ResetNumber()
 		{
-		    ct = 0;
+		    lastNumber = 0;
 		}
 
         /// <summary>
@@ -142,26 +142,26 @@ namespace torneTec.ConfigurationDesk.ApplicationDataExporter
             string headerFileName = "rtosal_taskap.h";
             // Spaces in the Id become underscores so the names are usable as function names.
             // Example: "Task_My Task" gives "RtosAlTask_My_Task_TaskEntry".
-            string modelName = this.Id.Replace( " ", "_" );
-            if( !this.AccessPoints.Any( ap => ap.AccessPointType == 1 ) )
+            string functionNameId = this.Id.Replace( " ", "_" );
+            if( !this.AccessPoints.Any( ap => ap.AccessPointType == (int)AccessPointType.Entry ) )
             {
                 AccessPointDef apEntry = new AccessPointDef()
                 {
-                    AccessPointType = 1,
-                    CodeFunctionName = string.Format( "RtosAl{0}_TaskEntry", modelName ),
+                    AccessPointType = (int)AccessPointType.Entry,
+                    CodeFunctionName = string.Format( "RtosAl{0}_TaskEntry", functionNameId ),
                     HeaderFileName = headerFileName
                 };
                 this.AccessPoints.Add( apEntry );
             }
-            if( !this.AccessPoints.Any( ap => ap.AccessPointType == 2 ) )
+            if( !this.AccessPoints.Any( ap => ap.AccessPointType == (int)AccessPointType.Exit ) )
             {
-                AccessPointDef apEntry = new AccessPointDef()
+                AccessPointDef apExit = new AccessPointDef()
                 {
-                    AccessPointType = 2,
-                    CodeFunctionName = string.Format( "RtosAl{0}_TaskExit", modelName ),
+                    AccessPointType = (int)AccessPointType.Exit,
+                    CodeFunctionName = string.Format( "RtosAl{0}_TaskExit", functionNameId ),
                     HeaderFileName = headerFileName
                 };
-                this.AccessPoints.Add( apEntry );
+                this.AccessPoints.Add( apExit );
             }
         }
     }
