@@ -103,7 +103,7 @@ namespace torneTec.Common.Configuration
 
         public void WriteString(string section, string key, string value)
         {
-            var entry = (XmlElement)document.DocumentElement.SelectNodes("Entry").Cast<XmlElement>()
+            var entry = document.DocumentElement.SelectNodes("Entry").Cast<XmlElement>()
                 .FirstOrDefault(e => e.GetAttribute("Section") == section && e.GetAttribute("Key") == key);
             if (entry == null)
             {

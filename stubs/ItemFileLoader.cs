@@ -157,7 +157,7 @@ namespace torneTec.HostCoreServer.ApplicationFrame
         {
             var dictionary = collection as IDictionary;
             var itemType = ItemType(collection.GetType());
-            Func<object> item;
+            object item;
             if (element.Name == "Ref")
             {
                 var key = element.GetAttribute("to");
@@ -173,26 +173,23 @@ namespace torneTec.HostCoreServer.ApplicationFrame
             }
             if (typeof(IConsistentElement).IsAssignableFrom(itemType))
             {
-                var node = LoadNode(element);
-                item = () => node;
+                item = LoadNode(element);
             }
             else if (TypesByName.ContainsKey(element.Name) || element.Name == "Object")
             {
-                var loaded = LoadObject(element, owner);
-                item = () => loaded;
+                item = LoadObject(element, owner);
             }
             else
             {
-                var text = Convert(element.InnerText, itemType);
-                item = () => text;
+                item = Convert(element.InnerText, itemType);
             }
             if (dictionary != null)
             {
-                dictionary.Add(element.GetAttribute("Name").Length > 0 ? element.GetAttribute("Name") : element.Name, item());
+                dictionary.Add(element.GetAttribute("Name").Length > 0 ? element.GetAttribute("Name") : element.Name, item);
             }
             else
             {
-                Add(collection, item());
+                Add(collection, item);
             }
         }
 

@@ -214,7 +214,7 @@ namespace ApplicationDataExporter.Tests
             mapping.LoadXml("<MappingRules><Rule><Property name='P' access='Constant'>abc<Regex pattern='(' replace='x'/><Regex pattern='b' replace='B'/></Property></Rule></MappingRules>");
             typeof(Exporter).GetProperty("MappingDocument").SetValue(null, mapping);
             var file = Path.GetTempFileName();
-            var error = Console.Error;
+            var originalError = Console.Error;
             var captured = new StringWriter();
             try
             {
@@ -229,7 +229,7 @@ namespace ApplicationDataExporter.Tests
             }
             finally
             {
-                Console.SetError(error);
+                Console.SetError(originalError);
                 File.Delete(file);
             }
         }

@@ -93,11 +93,11 @@ namespace ApplicationDataExporter.Tests
         [Theory]
         [InlineData("[Lead] Task", "[Lead] Task")]
         [InlineData("Task []", "Task []")]
-        public void TheNameIsTheTextInTheClosingBrackets(string taskName, string name)
+        public void WithoutTextInClosingBracketsTheNameIsKept(string taskName, string expected)
         {
             var extract = typeof(TaskConfigurationExport).GetMethod("ExtractStringInBrackets", BindingFlags.NonPublic | BindingFlags.Instance);
 
-            Assert.Equal(name, extract.Invoke(FormatterServices.GetUninitializedObject(typeof(TaskConfigurationExport)), new object[] { taskName }));
+            Assert.Equal(expected, extract.Invoke(FormatterServices.GetUninitializedObject(typeof(TaskConfigurationExport)), new object[] { taskName }));
         }
     }
 }
